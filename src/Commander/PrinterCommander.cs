@@ -161,7 +161,8 @@ namespace BrivaVo.ConnectHub.Core.Commander
                     throw new Exception("RegisteredTable Update failed");
             }
 
-            var printerList = await this._accessor.ReadData(REGISTERED_TABLE_NAME, registeredStructure);
+            // An empty filter reads every row, as LoadHubSettings does.
+            var printerList = await this._accessor.ReadData(REGISTERED_TABLE_NAME, new ResourceList());
             List<PrinterDataModel> printers = new();
             foreach (var item in printerList)
             {

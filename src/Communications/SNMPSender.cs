@@ -152,9 +152,9 @@ namespace BrivaVo.ConnectHub.Core.Communications
 			// 取りたいmib情報は残りだけ
 			int mibdatapos = (22 + startpos);
 			if (mibdatapos > limit) return;
-			// For example, with recvByteNum 40 and mibdatapos 30, mibdatalen is 12 and the end
-			// index is 42, which is limited only by the buffer length.
-			var mibdatalen = recvByteNum - (mibdatapos - 2);
+			// The value runs from mibdatapos to the end of the received datagram, e.g. with
+			// recvByteNum 40 and mibdatapos 30 it is bytes 30 to 39.
+			var mibdatalen = recvByteNum - mibdatapos;
 			int mibdataend = Math.Min(mibdatapos + mibdatalen, recvBytes.Length);
 			// 多めにデータをもらっている可能性があるので、オーバーする情報を省いて取る。普通ではない、めったにないことだが。。
 			mibBytes = recvBytes[new Range(mibdatapos, mibdataend)];

@@ -496,6 +496,8 @@ public class EventScheduler : NotificationObject
                 SplashStage = SplashProcessStage.ACCOUNT_CHECK;
                 break;
             case SplashProcessStage.NO_CERTIFICATE:
+
+                SplashStage = SplashProcessStage.CHECK_CERTIFICATE;
                 break;
             case SplashProcessStage.FAILED_SYNC_DEFAULT_DLL:
 
@@ -1126,7 +1128,7 @@ public class EventScheduler : NotificationObject
 
     /// <summary>
     /// Stages in the order SplashProcess normally visits them. Each of the four error stages ends a
-    /// call with false, and all but NO_CERTIFICATE route the next call back to a retry.
+    /// call with false, and the next call routes it back to a retry.
     /// </summary>
     public enum SplashProcessStage
     {

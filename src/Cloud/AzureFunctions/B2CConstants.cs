@@ -8,7 +8,10 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
     {
         // Azure AD B2C Coordinates
         public static string Tenant = "fabrikamconnect.onmicrosoft.example";
-        public static string AzureADB2CHostname = "fabrikamconnect.b2clogin.example";
+        /// <summary>
+        /// CONNECTHUB_B2C_HOST (host[:port]) points sign-in at another service.
+        /// </summary>
+        public static string AzureADB2CHostname = Environment.GetEnvironmentVariable("CONNECTHUB_B2C_HOST") is { Length: > 0 } host ? host : "fabrikamconnect.b2clogin.example";
         public static string ClientID = "00000000-0000-0000-0000-000000000000";
         public static string PolicySignIn = "B2C_1_SIGNIN_FABRIKAM_CONNECT_HUB2_APP";
         public static string PolicySignUp = "B2C_1_SIGNUP_FABRIKAM_CONNECT_HUB_APP";
