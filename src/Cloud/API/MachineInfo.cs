@@ -98,7 +98,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.API
         /// Invokes the request and returns its content text (empty when the body was empty) when
         /// result is true and the status is OK; null on any other answer.
         /// </summary>
-        internal static async Task<string?> InvokeForContent(JObject param, Func<JObject, Task<JObject>> d2cInvoker)
+        public static async Task<string?> InvokeForContent(JObject param, Func<JObject, Task<JObject>> d2cInvoker)
         {
             var result = await (d2cInvoker?.Invoke(param) ?? Task.Run(() => new JObject()));
             if (result == null || !result.HasValues)
