@@ -874,7 +874,7 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                         // A bool is written as lowercase true or false inside json(...) so it
                         // lands as a JSON boolean rather than the integer 1 or 0 a bound bool
                         // would give.
-                        path = $"{QuoteIdentifier(resourceLists.Data[i].Title)} = (SELECT json_set({QuoteIdentifier(resourceLists.Data[i].Title)}, @RESOURCE_PATH{i}, json(\"{resourceLists.Data[i].Data?.ToString()?.ToLower()}\")) FROM {QuoteIdentifier(title)} {particularPartOfSqlCommand})";
+                        path = $"{QuoteIdentifier(resourceLists.Data[i].Title)} = (SELECT json_set({QuoteIdentifier(resourceLists.Data[i].Title)}, @RESOURCE_PATH{i}, json('{resourceLists.Data[i].Data?.ToString()?.ToLower()}')) FROM {QuoteIdentifier(title)} {particularPartOfSqlCommand})";
                     }
                     else
                     {
