@@ -1,8 +1,9 @@
 /*
  * STAND-IN for the maker's cloud API that the hub reaches through CloudUploader (D2C relay,
  * notifications, connection check). State is kept in memory per company (the oid of the access
- * token's user): registration logs, notifications and the plan; each machine is registered to at
- * most one company. DLL files are served from the DLL folder, their versions read from the files.
+ * token's user): registration logs, notifications, diagnostician events and the plan; each machine is
+ * registered to at most one company. DLL files are served from the DLL folder, their versions read
+ * from the files, and firmware files from the firmware folder.
  * The stub/ endpoints let a person or a test look at and change that state.
  */
 using System.Reflection;
@@ -17,6 +18,7 @@ namespace BrivaVo.Stubs.CloudService
             public required string Plan { get; set; }
             public List<JsonObject> RegistrationLogs { get; } = new();
             public List<JsonObject> Notifications { get; } = new();
+            public List<JsonObject> Events { get; } = new();
         }
 
         private record Machine(string CompanyId, JsonObject Data);
@@ -65,13 +67,19 @@ namespace BrivaVo.Stubs.CloudService
                 ? Results.Json(new JsonObject { ["name"] = name, ["version"] = version, ["data"] = Convert.ToBase64String(File.ReadAllBytes(path)) })
                 : Results.NotFound());
 
+            api.MapPost("diagnostician/events", Task<IResult> (HttpContext c) => Store(c, (co, body) => co.Events.Add(body)));
+            api.MapGet("firmwares/file", (string filename) => FilePath(_options.FirmwareFolder, filename) is string path
+                ? Results.Json(new JsonObject { ["filename"] = filename, ["data"] = Convert.ToBase64String(File.ReadAllBytes(path)) })
+                : Results.NotFound());
+
             api.MapGet("stub/state", (HttpContext c) => Results.Json(Locked(c, co => new JsonObject
             {
                 ["company"] = CompanyId(c),
                 ["plan"] = co.Plan,
                 ["machines"] = new JsonArray(_machines.Where(m => m.Value.CompanyId == CompanyId(c)).Select(m => (JsonNode)m.Value.Data.DeepClone()).ToArray()),
                 ["registrationlogs"] = new JsonArray(co.RegistrationLogs.Select(l => (JsonNode)l.DeepClone()).ToArray()),
-                ["notifications"] = new JsonArray(co.Notifications.Select(n => (JsonNode)n.DeepClone()).ToArray())
+                ["notifications"] = new JsonArray(co.Notifications.Select(n => (JsonNode)n.DeepClone()).ToArray()),
+                ["events"] = new JsonArray(co.Events.Select(n => (JsonNode)n.DeepClone()).ToArray())
             })));
             api.MapPut("stub/plan", Task<IResult> (HttpContext c) => Store(c, (co, body) => co.Plan = body["plan"]?.ToString() ?? co.Plan));
             api.MapPut("stub/nickname", Task<IResult> (HttpContext c) => WithMachineId(c, (id, body) =>
@@ -177,16 +185,18 @@ namespace BrivaVo.Stubs.CloudService
                 : null).OfType<JsonNode>().ToArray());
         }
 
+        private string? DllPath(string name) => FilePath(_options.DllFolder, name);
+
         /// <summary>
-        /// The file of that name in the DLL folder, or null (no folder, no such file, or a name with a path).
+        /// The file of that name in the folder, or null (no folder, no such file, or a name with a path).
         /// </summary>
-        private string? DllPath(string name)
+        private static string? FilePath(string folder, string name)
         {
-            if (_options.DllFolder.Length == 0 || name != Path.GetFileName(name))
+            if (folder.Length == 0 || name != Path.GetFileName(name))
             {
                 return null;
             }
-            var path = Path.Combine(_options.DllFolder, name);
+            var path = Path.Combine(folder, name);
             return File.Exists(path) ? path : null;
         }
 

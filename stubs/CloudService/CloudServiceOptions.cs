@@ -18,6 +18,9 @@ namespace BrivaVo.Stubs.CloudService
         /// <summary>Folder of the DLL files the cloud serves; none when empty.</summary>
         public string DllFolder { get; set; } = string.Empty;
 
+        /// <summary>Folder of the firmware files the cloud serves (firmwares/file); none when empty.</summary>
+        public string FirmwareFolder { get; set; } = string.Empty;
+
         /// <summary>Names of the default DLLs (dlls/defaults).</summary>
         public List<string> DefaultDlls { get; set; } = new() { "EVLEBEXPrinterSearch.dll", "USBPrinterSearch.dll", "ALL.dll" };
 
@@ -51,6 +54,7 @@ namespace BrivaVo.Stubs.CloudService
             o.B2CPort = Int("B2C_PORT", o.B2CPort);
             o.CertificatePath = Text("CERT", o.CertificatePath);
             o.DllFolder = Text("DLL_DIR", o.DllFolder);
+            o.FirmwareFolder = Text("FIRMWARE_DIR", o.FirmwareFolder);
             o.DefaultDlls = Text("DEFAULT_DLLS", string.Join(',', o.DefaultDlls)).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
             o.HubVersion = Text("HUB_VERSION", o.HubVersion);
             o.HubUrl = Text("HUB_URL", o.HubUrl);
