@@ -31,6 +31,12 @@ namespace BrivaVo.ConnectHub
         private readonly TextWriter _output;
         private readonly ConsoleWebUi _webUi;
 
+        /// <summary>
+        /// 起動処理を最後まで終えたか（終わっていなければサインイン後にやり直す）
+        /// </summary>
+        private bool _started;
+        private bool _online;
+
         public HubConsole(HubInitializer hub, TextReader input, TextWriter output)
         {
             _hub = hub;
@@ -44,6 +50,7 @@ namespace BrivaVo.ConnectHub
         /// </summary>
         public async Task<bool> RunSplash(bool online)
         {
+            _online = online;
             try
             {
                 while (!await _hub.EventScheduler.SplashProcess(online))
@@ -64,7 +71,7 @@ namespace BrivaVo.ConnectHub
                 return false;
             }
             _output.WriteLine("Start-up finished.");
-            return true;
+            return _started = true;
         }
 
         /// <summary>
@@ -109,7 +116,10 @@ namespace BrivaVo.ConnectHub
             switch (command)
             {
                 case "signin" when args.Length == 0:
-                    await SignIn();
+                    if (await SignIn() && !_started)
+                    {
+                        await RunSplash(_online);
+                    }
                     return true;
                 case "signup" when args.Length == 0:
                     _output.WriteLine($"Sign-up: {await _hub.AccountManager.SignUp(_webUi)}");
