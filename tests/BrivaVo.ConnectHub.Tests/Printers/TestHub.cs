@@ -62,9 +62,9 @@ namespace BrivaVo.ConnectHub.Tests.Printers
             return printer;
         }
 
-        public static async Task Until(Func<Task<bool>> condition)
+        public static async Task Until(Func<Task<bool>> condition, int tries = 100)
         {
-            for (var i = 0; i < 100 && !await condition(); i++)
+            for (var i = 0; i < tries && !await condition(); i++)
             {
                 await Task.Delay(100);
             }
@@ -86,14 +86,21 @@ namespace BrivaVo.ConnectHub.Tests.Printers
 
         public void Dispose()
         {
-            // Communication は UDP の受信ポートを放さないので、次のテストのために閉じる
             if (Communication != null)
             {
-                var receiver = typeof(Communication).GetField("UdpReciever", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Communication);
-                (typeof(UDPReceiver).GetField("udpClient", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(receiver) as UdpClient)?.Dispose();
+                ReleaseUdpPort(Communication);
             }
             SqliteConnection.ClearAllPools();
             Directory.Delete(Folder, true);
+        }
+
+        /// <summary>
+        /// Communication は UDP の受信ポートを放さないので、次のテストのために閉じる
+        /// </summary>
+        public static void ReleaseUdpPort(Communication communication)
+        {
+            var receiver = typeof(Communication).GetField("UdpReciever", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(communication);
+            (typeof(UDPReceiver).GetField("udpClient", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(receiver) as UdpClient)?.Dispose();
         }
 
         private Task<JObject> D2C(JObject request)

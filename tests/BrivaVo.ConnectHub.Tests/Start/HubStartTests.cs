@@ -1,0 +1,158 @@
+using System.Net;
+using System.Text;
+using BrivaVo.Common;
+using BrivaVo.ConnectHub.Tests.Cloud;
+using BrivaVo.ConnectHub.Tests.Printers;
+using BrivaVo.Stubs.AzureIoT;
+using BrivaVo.Stubs.Printer;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+
+namespace BrivaVo.ConnectHub.Tests.Start
+{
+    /// <summary>
+    /// The program as it starts: HubInitializer and HubConsole against the cloud, sign-in, printer and IoT Hub stand-ins.
+    /// </summary>
+    [Collection("HubUdpPort")]
+    public class HubStartTests : IDisposable
+    {
+        private const string Address = "127.0.0.30", MachineId = "EF56-Z1_AA91234";
+
+        private readonly string _folder = Directory.CreateTempSubdirectory("connecthub-start").FullName;
+        private readonly List<HubInitializer> _hubs = new();
+        private readonly PrinterDevice _printer = TestHub.StartPrinter(Address, MachineId, new IPEndPoint(IPAddress.Parse("127.0.0.39"), 9500));
+
+        public void Dispose()
+        {
+            _printer.Dispose();
+            _hubs.ForEach(x => TestHub.ReleaseUdpPort(x.Communication));
+            SqliteConnection.ClearAllPools();
+        }
+
+        /// <summary>
+        /// Starts a hub on the test's data folder with the stand-in serving the plug-ins and the
+        /// network search asking the test's printer (or nothing).
+        /// </summary>
+        private async Task<(HubInitializer, HubConsole, PersonAtConsole)> StartHub(bool online, bool searched, params string[] commands)
+        {
+            var cloud = await CloudStandIn.GetAsync();
+            foreach (var dll in Directory.GetFiles(TestHub.PluginFolder, "*.dll"))
+            {
+                File.Copy(dll, Path.Combine(cloud.DllFolder, Path.GetFileName(dll)), true);
+            }
+            Environment.SetEnvironmentVariable("CONNECTHUB_STUB_PRINTERS", searched ? Address : "");
+            _hubs.ForEach(x => TestHub.ReleaseUdpPort(x.Communication));
+
+            var hub = new HubInitializer(_folder, online ? cloud.CloudUrl.ToString() : null);
+            _hubs.Add(hub);
+            var person = new PersonAtConsole(online ? await CloudStandIn.NewUserAsync() : null, commands);
+            return (hub, new HubConsole(hub, person, person.Output), person);
+        }
+
+        [Fact]
+        public async Task StartsOnlineThroughConsoleSignInThenOfflineWithTheFoundPrinter()
+        {
+            var (hub, console, person) = await StartHub(true, true);
+
+            // The start-up stops for sign-in, signs in through the console and runs on to the end.
+            Assert.True(await console.RunSplash(true), person.Output.ToString());
+            Assert.Contains("Sign-in: True", person.Output.ToString());
+            Assert.True(File.Exists(Path.Combine(_folder, "Dlls", "ALL.dll")));
+
+            // The periodic search finds the printer, registers it and connects it by IP.
+            await TestHub.Until(() => hub.PrinterCommander.PrinterList.TryGetValue(MachineId, out var model)
+                && model.ConnectionSettings == PrinterConnectSettingsEnum.IP && model.ConnectionStatus == PrinterConnectStatusEnum.Connected);
+
+            // Offline, the next start restores it from the table with the downloaded DLLs.
+            var (offline, offlineConsole, _) = await StartHub(false, true);
+            Assert.True(await offlineConsole.RunSplash(false));
+            Assert.Equal(Address, offline.PrinterCommander.PrinterList[MachineId].GetPort().ToString());
+        }
+
+        [Fact]
+        public async Task TypedCommandsRegisterAndConnectAPrinterOrPrintTheirUsage()
+        {
+            var (hub, console, person) = await StartHub(true, false, "connect", "autoregister off", $"register {Address}",
+                $"connect {MachineId} Connect", "printers", "connect-all Connect 7", "unregister", "quit", "printers");
+            Assert.True(await console.RunSplash(true));
+            await console.ReadCommands();
+
+            var output = person.Output.ToString();
+            Assert.Contains("Usage: connect <machineid> <setting> [force]", output);
+            Assert.False(hub.EventScheduler.IsAutoRegisterEnable);
+            Assert.Contains($"Register {MachineId}: True", output);
+            // Connect asks the cloud, which has no such machine yet, so the hub registers it there.
+            Assert.Contains($"{MachineId}: Connect", output);
+            Assert.Contains($"{MachineId}\t{Address}\tConnect", output);
+            Assert.Contains("Usage: connect-all <previous setting> <next setting>", output);
+            Assert.Contains("Usage: unregister <machineid>", output);
+            // Nothing after quit is read.
+            Assert.Single(output.Split('\n'), x => x.EndsWith("printer(s)"));
+        }
+
+        [Fact]
+        public async Task DirectMethodsReachTheRegisteredPrinterAndTheTwinReportsIt()
+        {
+            var (hub, console, _) = await StartHub(true, true);
+            Assert.True(await console.RunSplash(true));
+            await TestHub.Until(() => hub.PrinterCommander.PrinterList.TryGetValue(MachineId, out var model)
+                && model.PrinterParameter.GetParameter("VER") != null);
+            hub.IoTHubDevices.InitializeIoTHub();
+
+            using var client = new HttpClient { BaseAddress = new Uri($"http://localhost:{IoTHubStandIn.Port}/") };
+            var device = "";
+            await TestHub.Until(async () => (device = JArray.Parse(await client.GetStringAsync("devices")).FirstOrDefault()?.ToString() ?? "") != ""
+                && (await client.PostAsync($"devices/{device}/methods/GetStatuses", new StringContent("{}"))).IsSuccessStatusCode);
+            async Task<JToken> Invoke(string method, object payload)
+            {
+                var response = await client.PostAsync($"devices/{device}/methods/{method}", new StringContent(JObject.FromObject(payload).ToString(), Encoding.UTF8));
+                return JObject.Parse(await response.Content.ReadAsStringAsync())["payload"]!;
+            }
+
+            var statuses = await Invoke("GetStatuses", new { machineid = MachineId, status = "VER,Nope" });
+            Assert.Equal(0, (int)statuses["result"]!);
+            Assert.Equal("1.2.0", (string?)statuses["values"]!["VER"]);
+
+            Assert.Equal(0, (int)(await Invoke("PutNickname", new { machineid = MachineId, nickname = "Front desk" }))["result"]!);
+            Assert.Equal(0, (int)(await Invoke("UpdateConnectionSettings", new { machineid = MachineId, connectionsettings = "VIEWONLY" }))["result"]!);
+            Assert.Equal(-1, (int)(await Invoke("UpdateConnectionSettings", new { machineid = MachineId, connectionsettings = "OTHER" }))["result"]!);
+            var model = hub.PrinterCommander.PrinterList[MachineId];
+            Assert.Equal(("Front desk", PrinterConnectSettingsEnum.RiceiveOnly), (model.Nickname, model.ConnectionSettings));
+
+            Assert.Equal(0, (int)(await Invoke("PostOperation", new { machineid = MachineId, operation = "{\"command\":\"print\"}" }))["result"]!);
+            Assert.Equal(-4, (int)(await Invoke("PostOperation", new { machineid = "GH78-W2_BB91234", operation = "{}" }))["result"]!);
+            var remote = await Invoke("PostRemoteCommand", new { machineid = MachineId, command_name = "GetCounters", argument = new { } });
+            Assert.Equal((0, true), ((int)remote["result"]!, (bool)remote["values"]!["command_result"]!));
+
+            await Invoke("PutSubscription", new { plan = "premium" });
+            Assert.Equal("premium", (string?)hub.AccountManager.SubscriptionPlan["plan"]);
+
+            // The twin reports the registered machine ids (updated by the hub's periodic twin update).
+            await TestHub.Until(async () => JObject.Parse(await client.GetStringAsync($"devices/{device}/twin"))["reported"]?["machineid"]?.Any(x => (string?)x == MachineId) == true, 800);
+        }
+
+        /// <summary>
+        /// The person at the console: answers the sign-in address the hub prints through the
+        /// sign-in stand-in (as a browser would), and otherwise types the given commands.
+        /// </summary>
+        private sealed class PersonAtConsole(TestWebUi? browser, string[] commands) : TextReader
+        {
+            private readonly Queue<string> _commands = new(commands);
+
+            public StringWriter Output { get; } = new();
+
+            public override async ValueTask<string?> ReadLineAsync(CancellationToken cancellationToken)
+            {
+                var lines = Output.ToString().Split(Environment.NewLine);
+                var signIn = Array.FindLastIndex(lines, x => x.StartsWith("Open this address"));
+                if (browser != null && signIn >= 0 && signIn == Array.FindLastIndex(lines, x => x.Length > 0) - 2)
+                {
+                    return (await browser.AcquireAuthorizationCodeAsync(new Uri(lines[signIn + 1]), new Uri("msal://auth"), cancellationToken)).ToString();
+                }
+                return _commands.TryDequeue(out var command) ? command : null;
+            }
+
+            public override Task<string?> ReadLineAsync() => ReadLineAsync(CancellationToken.None).AsTask();
+        }
+    }
+}
