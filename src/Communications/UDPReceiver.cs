@@ -22,19 +22,14 @@ namespace BrivaVo.ConnectHub.Core.Communications {
         private readonly Func<IPAddress, string> GetMachineid;
         private readonly UdpClient? udpClient;
 
-        /// <summary>
-        /// ソケットを作れなかった場合 true
-        /// </summary>
-        public bool IsFailed => udpClient == null;
-
-        public UDPReceiver(Action<string, SocketCommand> processSocketCommandFunction, Func<IPAddress, string> machineidGetFunction, int port = RECEIVE_PORT) {
+        public UDPReceiver(Action<string, SocketCommand> processSocketCommandFunction, Func<IPAddress, string> machineidGetFunction) {
             ProcessSocket = processSocketCommandFunction;
             GetMachineid = machineidGetFunction;
             try {
-                udpClient = new UdpClient(new IPEndPoint(IPAddress.Any, port));
+                udpClient = new UdpClient(new IPEndPoint(IPAddress.Any, RECEIVE_PORT));
             }
             catch (SocketException e) {
-                Log.logger.Error($"Failed to open UDP port {port}. ({e.SocketErrorCode})");
+                Log.logger.Error($"Failed to open UDP port {RECEIVE_PORT}. ({e.SocketErrorCode})");
                 return;
             }
             Task.Run(() => ReceiveThread(udpClient));
