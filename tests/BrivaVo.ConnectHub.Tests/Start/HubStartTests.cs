@@ -62,6 +62,9 @@ namespace BrivaVo.ConnectHub.Tests.Start
             // The periodic search finds the printer, registers it and connects it by IP.
             await TestHub.Until(() => hub.PrinterCommander.PrinterList.TryGetValue(MachineId, out var model)
                 && model.ConnectionSettings == PrinterConnectSettingsEnum.IP && model.ConnectionStatus == PrinterConnectStatusEnum.Connected);
+            // Once its sync is done, the hub reports its connection test to the cloud.
+            var cloud = await CloudStandIn.GetAsync();
+            await TestHub.Until(async () => (await cloud.StateAsync(hub.AccountManager))["registrationlogs"]!.Any(x => (string?)x["kind"] == "connection"));
 
             // Offline, the next start restores it from the table with the downloaded DLLs.
             var (offline, offlineConsole, _) = await StartHub(false, true);
@@ -73,7 +76,7 @@ namespace BrivaVo.ConnectHub.Tests.Start
         public async Task TypedCommandsRegisterAndConnectAPrinterOrPrintTheirUsage()
         {
             var (hub, console, person) = await StartHub(true, false, "connect", "autoregister off", $"register {Address}",
-                $"connect {MachineId} Connect", "printers", "connect-all Connect 7", "unregister", "quit", "printers");
+                $"connect {MachineId} Connect force", "printers", "connect-all Connect 7", "unregister", "quit", "printers");
             Assert.True(await console.RunSplash(true));
             await console.ReadCommands();
 
@@ -81,7 +84,7 @@ namespace BrivaVo.ConnectHub.Tests.Start
             Assert.Contains("Usage: connect <machineid> <setting> [force]", output);
             Assert.False(hub.EventScheduler.IsAutoRegisterEnable);
             Assert.Contains($"Register {MachineId}: True", output);
-            // Connect asks the cloud, which has no such machine yet, so the hub registers it there.
+            // Connect asks the cloud and, forced, registers the machine there for this company.
             Assert.Contains($"{MachineId}: Connect", output);
             Assert.Contains($"{MachineId}\t{Address}\tConnect", output);
             Assert.Contains("Usage: connect-all <previous setting> <next setting>", output);
@@ -127,8 +130,16 @@ namespace BrivaVo.ConnectHub.Tests.Start
             await Invoke("PutSubscription", new { plan = "premium" });
             Assert.Equal("premium", (string?)hub.AccountManager.SubscriptionPlan["plan"]);
 
+            // Registered in the cloud, the printer takes the nickname given there at the next nickname refresh.
+            await hub.PrinterCommander.RequestChangePrinterConnectSetting(model, PrinterConnectSettingsEnum.Connect, true);
+            Assert.Equal(PrinterConnectSettingsEnum.Connect, model.ConnectionSettings);
+            using var cloudClient = new HttpClient { BaseAddress = (await CloudStandIn.GetAsync()).CloudUrl };
+            cloudClient.DefaultRequestHeaders.Authorization = new("Bearer", await hub.AccountManager.AccessToken());
+            (await cloudClient.PutAsync("stub/nickname", new StringContent(new JObject { ["machineid"] = MachineId, ["nickname"] = "Lobby" }.ToString()))).EnsureSuccessStatusCode();
+
             // The twin reports the registered machine ids (updated by the hub's periodic twin update).
             await TestHub.Until(async () => JObject.Parse(await client.GetStringAsync($"devices/{device}/twin"))["reported"]?["machineid"]?.Any(x => (string?)x == MachineId) == true, 800);
+            await TestHub.Until(() => Task.FromResult(model.Nickname == "Lobby"), 800);
         }
 
         /// <summary>
