@@ -119,7 +119,6 @@ namespace BrivaVo.Stubs.Printer
             {
                 return new JsonObject
                 {
-                    ["MachineID"] = _options.MachineId,
                     ["VER"] = _version,
                     ["State"] = _state,
                     ["UiState"] = new JsonObject { ["state"] = Array.IndexOf(States, _state), ["detail"] = _state is "printing" or "paused" ? _jobId : 0, ["sequence"] = _uiSequence },

@@ -37,7 +37,7 @@ namespace BrivaVo.ConnectHub.Tests.Cloud
         public required CloudServiceOptions Options { get; init; }
         public Uri CloudUrl => Host.CloudUrl;
 
-        /// <summary>The folder whose DLLs the stand-in serves; tests may put files in it.</summary>
+        /// <summary>The folder whose DLLs the stand-in serves (Options.FirmwareFolder: its firmware); tests may put files in it.</summary>
         public required string DllFolder { get; init; }
 
         /// <summary>"D2C", "Notification" and "CheckConnection" on the cloud URL.</summary>
@@ -46,8 +46,9 @@ namespace BrivaVo.ConnectHub.Tests.Cloud
         private static async Task<CloudStandIn> StartAsync()
         {
             var dlls = Directory.CreateTempSubdirectory("connecthub-cloud-dlls").FullName;
+            var firmware = Directory.CreateTempSubdirectory("connecthub-cloud-firmware").FullName;
             // Under the 5 minutes at which MSAL renews, so every silent call goes through the refresh_token grant.
-            var options = new CloudServiceOptions { CloudPort = 0, B2CPort = _b2cPort, DllFolder = dlls, TokenLifetimeSeconds = 240, LogRequests = false };
+            var options = new CloudServiceOptions { CloudPort = 0, B2CPort = _b2cPort, DllFolder = dlls, FirmwareFolder = firmware, TokenLifetimeSeconds = 240, LogRequests = false };
             var host = await CloudServiceHost.StartAsync(options);
             Environment.SetEnvironmentVariable("CONNECTHUB_CLOUD_URL", host.CloudUrl.ToString());
             return new CloudStandIn { Host = host, Options = options, DllFolder = dlls, HttpClientFactory = CreateHttpClientFactory(host.CloudUrl) };

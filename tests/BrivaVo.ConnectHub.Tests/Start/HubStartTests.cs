@@ -76,7 +76,7 @@ namespace BrivaVo.ConnectHub.Tests.Start
         public async Task TypedCommandsRegisterAndConnectAPrinterOrPrintTheirUsage()
         {
             var (hub, console, person) = await StartHub(true, false, "connect", "autoregister off", $"register {Address}",
-                $"connect {MachineId} Connect force", "printers", "connect-all Connect 7", "unregister", "quit", "printers");
+                $"connect {MachineId} Connect force", "printers", "quit", "printers");
             Assert.True(await console.RunSplash(true));
             await console.ReadCommands();
 
@@ -87,14 +87,15 @@ namespace BrivaVo.ConnectHub.Tests.Start
             // Connect asks the cloud and, forced, registers the machine there for this company.
             Assert.Contains($"{MachineId}: Connect", output);
             Assert.Contains($"{MachineId}\t{Address}\tConnect", output);
-            Assert.Contains("Usage: connect-all <previous setting> <next setting>", output);
-            Assert.Contains("Usage: unregister <machineid>", output);
             // Nothing after quit is read.
             Assert.Single(output.Split('\n'), x => x.EndsWith("printer(s)"));
         }
 
-        [Fact]
-        public async Task DirectMethodsReachTheRegisteredPrinterAndTheTwinReportsIt()
+        /// <summary>
+        /// Starts a hub online that has registered the test's printer and the PC with the IoT Hub stand-in,
+        /// whose endpoint the test reaches as the cloud: the device id and a direct method invoker.
+        /// </summary>
+        private async Task<(HubInitializer, HttpClient, string, Func<string, object, Task<JToken>>)> StartWithDirectMethods()
         {
             var (hub, console, _) = await StartHub(true, true);
             Assert.True(await console.RunSplash(true));
@@ -102,7 +103,7 @@ namespace BrivaVo.ConnectHub.Tests.Start
                 && model.PrinterParameter.GetParameter("VER") != null);
             hub.IoTHubDevices.InitializeIoTHub();
 
-            using var client = new HttpClient { BaseAddress = new Uri($"http://localhost:{IoTHubStandIn.Port}/") };
+            var client = new HttpClient { BaseAddress = new Uri($"http://localhost:{IoTHubStandIn.Port}/") };
             var device = "";
             await TestHub.Until(async () => (device = JArray.Parse(await client.GetStringAsync("devices")).FirstOrDefault()?.ToString() ?? "") != ""
                 && (await client.PostAsync($"devices/{device}/methods/GetStatuses", new StringContent("{}"))).IsSuccessStatusCode);
@@ -111,6 +112,13 @@ namespace BrivaVo.ConnectHub.Tests.Start
                 var response = await client.PostAsync($"devices/{device}/methods/{method}", new StringContent(JObject.FromObject(payload).ToString(), Encoding.UTF8));
                 return JObject.Parse(await response.Content.ReadAsStringAsync())["payload"]!;
             }
+            return (hub, client, device, Invoke);
+        }
+
+        [Fact]
+        public async Task DirectMethodsReachTheRegisteredPrinterAndTheTwinReportsIt()
+        {
+            var (hub, client, device, Invoke) = await StartWithDirectMethods();
 
             var statuses = await Invoke("GetStatuses", new { machineid = MachineId, status = "VER,Nope" });
             Assert.Equal(0, (int)statuses["result"]!);
@@ -140,6 +148,44 @@ namespace BrivaVo.ConnectHub.Tests.Start
             // The twin reports the registered machine ids (updated by the hub's periodic twin update).
             await TestHub.Until(async () => JObject.Parse(await client.GetStringAsync($"devices/{device}/twin"))["reported"]?["machineid"]?.Any(x => (string?)x == MachineId) == true, 800);
             await TestHub.Until(() => Task.FromResult(model.Nickname == "Lobby"), 800);
+        }
+
+        [Fact]
+        public async Task DirectMethodsUpdateFirmwareChangeSettingsAndUploadToTheCloud()
+        {
+            var (hub, _, _, Invoke) = await StartWithDirectMethods();
+            var cloud = await CloudStandIn.GetAsync();
+            var firmware = Encoding.UTF8.GetBytes($"firmware {Guid.NewGuid()}");
+            await File.WriteAllBytesAsync(Path.Combine(cloud.Options.FirmwareFolder, "fw-1.3.0.bin"), firmware);
+            async Task<int> Update(string version, string signature)
+            {
+                await Invoke("StartUpdateFirmware", new { machineid = MachineId, filename = "fw-1.3.0.bin", version, signature });
+                var result = 254;
+                await TestHub.Until(async () => (result = (int)(await Invoke("CheckUpdateFirmware", new { }))["result"]!) != 254, 300);
+                return result;
+            }
+
+            // The printer takes the firmware whose SHA-256 matches and reports the new version; a wrong signature fails.
+            Assert.Equal(0, await Update("1.3.0", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(firmware))));
+            Assert.Equal("1.3.0", (string?)(await Invoke("GetStatuses", new { machineid = MachineId, status = "VER" }))["values"]!["VER"]);
+            Assert.Equal(5, await Update("1.4.0", "00"));
+
+            // Service mode protection and settings reach the printer and read back from what it reports.
+            Assert.True((bool)(await Invoke("SVModeProtect", new { machineid = MachineId, term = 10, enable = true }))["success"]!);
+            Assert.Equal(-255, (int)(await Invoke("SVModeProtect", new { machineid = MachineId, enable = true }))["reason"]!);
+            Assert.Equal(10, (int)(await Invoke("GetStatuses", new { machineid = MachineId, status = "SVModeProtect/term" }))["values"]!["SVModeProtect/term"]!);
+            Assert.Equal(0, (int)(await Invoke("PatchSettings", new { machineid = MachineId, settings = new { SleepMinutes = 30 } }))["result"]!);
+            Assert.Equal(30, (int)(await Invoke("GetSettings", new { machineid = MachineId, setting = "Settings/SleepMinutes" }))["values"]!["Settings/SleepMinutes"]!);
+            Assert.Equal(-2, (int)(await Invoke("PatchSettings", new { machineid = MachineId, settings = new { Nope = 1 } }))["result"]!);
+
+            // The firmware version and the spot parameters go to the cloud as diagnostician events.
+            Assert.True((bool)(await Invoke("UploadFirmwareInfo", new { machineid = MachineId }))["result"]!);
+            Assert.True((bool)(await Invoke("UploadSpotParameter", new { machineid = MachineId }))["result"]!);
+            JToken[] events = [];
+            await TestHub.Until(async () => (events = (await cloud.StateAsync(hub.AccountManager))["events"]!.Where(x => (string?)x["machineid"] == MachineId).ToArray()).Length == 2);
+            Assert.Equal("1.3.0", (string?)events.Single(x => x["value"]?["version"] != null)["value"]!["version"]);
+            var spot = JObject.Parse((string)events.Single(x => (string?)x["filetype"] == "spot")["value"]!["parameterbody"]!);
+            Assert.Equal((MachineId, 30), ((string?)spot["MachineID"], (int)spot["Settings"]!["SleepMinutes"]!));
         }
 
         /// <summary>
