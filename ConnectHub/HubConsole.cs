@@ -2,8 +2,10 @@
  * ハブの起動処理とコンソールのコマンド。起動処理が NO_SIGNIN で止まる間はサインインしてやり直し、
  * 通れない段階はその名前を表示する。その後 quit までコマンドを読む。
  */
+using System.ComponentModel;
 using System.Net;
 using BrivaVo.Common;
+using BrivaVo.ConnectHub.Core.Cloud.API;
 using BrivaVo.ConnectHub.Core.Scheduler;
 
 namespace BrivaVo.ConnectHub
@@ -43,6 +45,27 @@ namespace BrivaVo.ConnectHub
             _input = input;
             _output = output;
             _webUi = new ConsoleWebUi(input, output);
+            _hub.EventScheduler.PropertyChanged += EventScheduler_PropertyChanged;
+        }
+
+        /// <summary>
+        /// 画面の代わりに、EventScheduler の知らせが true になったときに 1 行表示する
+        /// </summary>
+        private void EventScheduler_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            var scheduler = _hub.EventScheduler;
+            var notice = e.PropertyName switch
+            {
+                nameof(EventScheduler.IsExistsLatestCunnectHubVersion) when scheduler.IsExistsLatestCunnectHubVersion =>
+                    $"A newer Connect Hub is available: {ConnectHubVersionChecker.ConnectHubLatestVersion} ({ConnectHubVersionChecker.ConnectHubInstallerUrl})",
+                nameof(EventScheduler.IsExistsLatestDllVersion) when scheduler.IsExistsLatestDllVersion => "Newer DLLs are available.",
+                nameof(EventScheduler.IsFailedUDPConnection) when scheduler.IsFailedUDPConnection => "The printers' UDP messages do not arrive.",
+                _ => null,
+            };
+            if (notice != null)
+            {
+                _output.WriteLine(notice);
+            }
         }
 
         /// <summary>

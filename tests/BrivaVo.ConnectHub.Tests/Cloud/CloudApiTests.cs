@@ -5,6 +5,8 @@ using Newtonsoft.Json.Linq;
 
 namespace BrivaVo.ConnectHub.Tests.Cloud
 {
+    // CheckHubUpdate changes the hub version that the start tests' hub reads
+    [Collection("HubUdpPort")]
     public class CloudApiTests
     {
         [Fact]

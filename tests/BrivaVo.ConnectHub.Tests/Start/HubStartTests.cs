@@ -53,10 +53,13 @@ namespace BrivaVo.ConnectHub.Tests.Start
         public async Task StartsOnlineThroughConsoleSignInThenOfflineWithTheFoundPrinter()
         {
             var (hub, console, person) = await StartHub(true, true);
+            (await CloudStandIn.GetAsync()).SetHubVersion("99.0.0.0", "http://localhost/setup.zip");
 
-            // The start-up stops for sign-in, signs in through the console and runs on to the end.
+            // The start-up stops for sign-in, signs in through the console and runs on to the end;
+            // then the console shows the newer hub that the cloud offers (newer than the entry assembly, here the test host).
             Assert.True(await console.RunSplash(true), person.Output.ToString());
             Assert.Contains("Sign-in: True", person.Output.ToString());
+            await TestHub.Until(() => person.Output.ToString().Contains("A newer Connect Hub is available: 99.0.0.0 (http://localhost/setup.zip)"));
             Assert.True(File.Exists(Path.Combine(_folder, "Dlls", "ALL.dll")));
 
             // The periodic search finds the printer, registers it and connects it by IP.
