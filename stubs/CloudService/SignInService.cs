@@ -60,11 +60,10 @@ namespace BrivaVo.Stubs.CloudService
             string? state = q["state"];
             var flow = policy.ToLowerInvariant();
 
-            // MSAL makes the redirect's error its MsalException.ErrorCode (error_description becomes the
-            // message), and the hub looks for the code in ErrorCode.
+            // As B2C does: error=access_denied, the code at the start of error_description (MSAL's message).
             if (q["forgot"] == "1" && !flow.Contains("reset"))
             {
-                return Redirect(redirectUri, state, ("error", "AADB2C90118"), ("error_description", "AADB2C90118: The user has forgotten their password."));
+                return Redirect(redirectUri, state, ("error", "access_denied"), ("error_description", "AADB2C90118: The user has forgotten their password."));
             }
 
             var email = First(q["email"], q["login_hint"], _options.UserEmail);

@@ -309,10 +309,10 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
             }
             catch (MsalException e)
             {
-                // When the error code contains this value, the user is sent through the
+                // When the message (B2C's error_description) contains this value, the user is sent through the
                 // reset-password authority on the same web UI, and a successful reset signs them
                 // in with its result.
-                if (e.ErrorCode.Contains("AADB2C90118"))
+                if (e.Message.Contains("AADB2C90118"))
                 {
                     try
                     {
