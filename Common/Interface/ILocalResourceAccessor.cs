@@ -10,8 +10,6 @@ namespace BrivaVo.Common.Interface
         /// </summary>
         Task<bool> Initialize(string title, ResourceList primaryResourceLists, ResourceList resourceLists);
 
-        Task<bool> Finalize(string title);
-
         Task<bool> CreateData(string title, ResourceList resourceLists);
 
         Task<bool> UpdateData(string title, ResourceList particular, ResourceList resourceLists);

@@ -12,8 +12,6 @@ namespace Microsoft.Azure.Devices.Client
 {
     public enum TransportType
     {
-        Amqp,
-        Http1,
         Mqtt,
     }
 
@@ -38,13 +36,10 @@ namespace Microsoft.Azure.Devices.Client
 
     public class MethodRequest
     {
-        public MethodRequest(string name, byte[] data)
+        public MethodRequest(byte[] data)
         {
-            Name = name;
             Data = data;
         }
-
-        public string Name { get; }
 
         public byte[] Data { get; }
 
@@ -157,7 +152,6 @@ namespace Microsoft.Azure.Devices.Shared
 
         public object? this[string propertyName]
         {
-            get => _properties[propertyName];
             set => _properties[propertyName] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
         }
 

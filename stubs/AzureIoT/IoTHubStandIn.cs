@@ -128,7 +128,7 @@ namespace BrivaVo.Stubs.AzureIoT
                 }
                 using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
                 var payload = await reader.ReadToEndAsync();
-                var response = await handler.Callback(new MethodRequest(path[3], Encoding.UTF8.GetBytes(payload)), handler.Context!);
+                var response = await handler.Callback(new MethodRequest(Encoding.UTF8.GetBytes(payload)), handler.Context!);
                 JToken answer;
                 try
                 {

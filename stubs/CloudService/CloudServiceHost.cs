@@ -15,7 +15,6 @@ namespace BrivaVo.Stubs.CloudService
     {
         public required WebApplication App { get; init; }
         public required CloudApi Cloud { get; init; }
-        public required SignInService SignIn { get; init; }
 
         /// <summary>Base address of the cloud API (CONNECTHUB_CLOUD_URL), with its trailing slash.</summary>
         public required Uri CloudUrl { get; init; }
@@ -83,7 +82,6 @@ namespace BrivaVo.Stubs.CloudService
             {
                 App = app,
                 Cloud = cloud,
-                SignIn = signIn,
                 CloudUrl = new Uri($"http://127.0.0.1:{ports.First(p => !p.Https).Port}/"),
                 B2CHost = $"localhost:{ports.First(p => p.Https).Port}"
             };

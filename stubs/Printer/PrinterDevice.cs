@@ -51,9 +51,8 @@ namespace BrivaVo.Stubs.Printer
         public const byte DataFlag = 0x80;
         public const string Community = "public";
 
-        // SNMP の表（ENTITY-MIB、SNMPv2-MIB、HOST-RESOURCES-MIB）
+        // SNMP の表（ENTITY-MIB）
         public const string ModelOid = "1.3.6.1.2.1.47.1.1.1.1.13.1", SerialOid = "1.3.6.1.2.1.47.1.1.1.1.11.1", FirmwareOid = "1.3.6.1.2.1.47.1.1.1.1.9.1";
-        private const string SysNameOid = "1.3.6.1.2.1.1.5.0", PrinterStatusOid = "1.3.6.1.2.1.25.3.5.1.1.1";
 
         private static readonly string[] States = { "idle", "printing", "paused", "updating" };
 
@@ -70,7 +69,6 @@ namespace BrivaVo.Stubs.Printer
         private int _uiSequence, _jobId, _pages, _jobs;
         private bool _protectEnable;
         private int _protectTerm;
-        private readonly Dictionary<string, int> _ink = new() { ["Cyan"] = 100, ["Magenta"] = 100, ["Yellow"] = 100, ["Black"] = 100 };
         private readonly JsonObject _settings = new() { ["SleepMinutes"] = 15, ["Buzzer"] = true };
 
         public PrinterDevice(PrinterOptions options)
@@ -87,8 +85,6 @@ namespace BrivaVo.Stubs.Printer
             _sender = new UdpClient(new IPEndPoint(options.Address, 0));
             _sockets.Add(_sender);
         }
-
-        public IPAddress Address => _options.Address;
 
         /// <summary>
         /// 待ち受けを始める（ポートが使えなければ SocketException）
@@ -122,7 +118,6 @@ namespace BrivaVo.Stubs.Printer
                     ["VER"] = _version,
                     ["State"] = _state,
                     ["UiState"] = new JsonObject { ["state"] = Array.IndexOf(States, _state), ["detail"] = _state is "printing" or "paused" ? _jobId : 0, ["sequence"] = _uiSequence },
-                    ["Ink"] = new JsonObject(_ink.Select(x => KeyValuePair.Create(x.Key, (JsonNode?)x.Value))),
                     ["Counters"] = new JsonObject { ["Pages"] = _pages, ["Jobs"] = _jobs },
                     ["Settings"] = _settings.DeepClone(),
                     ["SVModeProtect"] = new JsonObject { ["enable"] = _protectEnable, ["term"] = _protectTerm },
@@ -219,10 +214,6 @@ namespace BrivaVo.Stubs.Printer
                     _uiSequence++;
                     _pages++;
                     _jobs++;
-                    foreach (var color in _ink.Keys)
-                    {
-                        _ink[color] = Math.Max(0, _ink[color] - 1);
-                    }
                     report = Event("job", jobId, new JsonObject { ["result"] = "completed", ["pages"] = 1 });
                 }
                 SendStatus(report);
@@ -293,12 +284,9 @@ namespace BrivaVo.Stubs.Printer
             {
                 value = message.Oid switch
                 {
-                    SysNameOid => _options.MachineId,
                     ModelOid => _model,
                     SerialOid => _serial,
                     FirmwareOid => _version,
-                    // hrPrinterStatus: idle(3), printing(4), other(1)
-                    PrinterStatusOid => _state switch { "idle" => "3", "printing" => "4", _ => "1" },
                     _ => null,
                 };
             }

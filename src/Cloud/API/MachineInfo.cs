@@ -1,5 +1,5 @@
 /*
- * Asks the cloud about machines registered to the signed-in company, written like ConnectHubInfo:
+ * Asks the cloud about machines registered to the signed-in company:
  * each call builds one request object (endpoint, method, param) and hands it to the D2C invoker,
  * then reads "result", "statuscode" and "content" back. A failure gives the failure value (-1,
  * false or an empty list), never an exception.

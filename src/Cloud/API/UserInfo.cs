@@ -1,6 +1,6 @@
 /*
- * Reads the signed-in company's subscription plan from the cloud through the D2C invoker, written
- * like ConnectHubInfo. The plan object is the answer's content; any failure gives an empty object.
+ * Reads the signed-in company's subscription plan from the cloud through the D2C invoker, asking
+ * users/subscription with Get. The plan object is the answer's content; any failure gives an empty object.
  */
 using BrivaVo.Common.Utility;
 using Newtonsoft.Json.Linq;

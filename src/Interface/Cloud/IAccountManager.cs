@@ -17,26 +17,16 @@ namespace BrivaVo.ConnectHub.Core.Interface.Cloud
 
         Task<CompanyContext> CompanyContext();
 
-        Task<bool> SignIn();
-
         Task<bool> SignIn(ICustomWebUi customWebUi);
 
         Task<bool> SignUp(ICustomWebUi customWebUi);
 
         Task<bool> SignOut();
 
-        Task<bool> ResetPassword();
-
         void SetSendGridAPIKey(string key);
-
-        string GetSendGridAPIKey();
 
         void AddSignInChangedNotification(Action<bool> notifyAction);
 
         void RemoveSignInChangedNotification(Action<bool> notifyAction);
-
-        void AddSubscriptionPlanChangedNotification(Action<JObject> notifyAction);
-
-        void RemoveSubscriptionPlanChangedNotification(Action<JObject> notifyAction);
     }
 }
