@@ -242,9 +242,11 @@ namespace BrivaVo.ConnectHub.Core.Dlls {
         /// <returns>サブモジュールコントロールオブジェクト</returns>
         public async Task<object> CreateSubModuleControl(string dllName, object[]? constructor) {
             // Unlike CreateDefaultModuleControl nothing is cached, so each call builds a new
-            // control and adds it to moduleList.
+            // control and adds it to moduleList when it was created.
             var control = await CreateControl(dllName, constructor);
-            moduleList.Add(control);
+            if (control != null) {
+                moduleList.Add(control);
+            }
             // When creation fails control is null, the null-conditional lookups find no method,
             // and null is returned.
             var method = control?.GetType().GetMethod("GetUpdateDeviceTwinMethod");

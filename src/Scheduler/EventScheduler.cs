@@ -110,10 +110,10 @@ public class EventScheduler : NotificationObject
     public EventScheduler(IEventSchedulerInitializer initializer)
     {
         _initializer = initializer;
-        PeriodicPrinterCheckTask = new Task(async () => await PeriodicPrinterCheck());
-        PeriodicConnectHubVersionCheckTask = new Task(async () => await PeriodicConnectHubVersionCheck());
-        PeriodicDllVersionCheckTask = new Task(async () => await PeriodicDllVersionCheck());
-        PeriodicNicknameCheckTask = new Task(async () => await PeriodicNicknameCheck());
+        PeriodicPrinterCheckTask = new Task<Task>(PeriodicPrinterCheck);
+        PeriodicConnectHubVersionCheckTask = new Task<Task>(PeriodicConnectHubVersionCheck);
+        PeriodicDllVersionCheckTask = new Task<Task>(PeriodicDllVersionCheck);
+        PeriodicNicknameCheckTask = new Task<Task>(PeriodicNicknameCheck);
         _connectHubVersion = new Version(Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "0.0.0.0");
         _d2CInvoke = initializer.GetD2CInvokeFunction();
         _accessor = initializer.GetSQLiteAccessorInstance();
@@ -815,7 +815,7 @@ public class EventScheduler : NotificationObject
                     {
                         _ = Task.Run(async () =>
                                 await printerCommander.RequestChangePrinterConnectSetting(tmpPrinterModel,
-                                                                                        PrinterConnectSettingsEnum.IP,
+                                                                                        PrinterConnectSettingsEnum.USB,
                                                                                         true,
                                                                                         false));
                     }
@@ -928,7 +928,7 @@ public class EventScheduler : NotificationObject
                             // a callback and are not tracked. All others are tracked until their
                             // sync succeeds, and the first of them starts ConnectionCheck in the
                             // background.
-                            if (model.PrinterType.ToUpper() != "RDGPRINT" && model.PrinterType != "RDGBULK")
+                            if (model.PrinterType.ToUpper() != "RDGPRINT" && model.PrinterType.ToUpper() != "RDGBULK")
                             {
 
                                 // Each tracked sync resets the shared countdown to its full

@@ -36,10 +36,28 @@ namespace BrivaVo.ConnectHub.Tests.Core
             Assert.Equal(EventScheduler.SplashProcessStage.CHECK_CERTIFICATE, stages[0]);
         }
 
+        [Fact]
+        public async Task PeriodicLoopWhoseCloudCallThrowsLeavesTheProcessRunning()
+        {
+            // オンラインの開始はサインインの確認で止まる（アカウントを持たない相手）が、オンラインのまま
+            var called = new TaskCompletionSource();
+            var scheduler = new EventScheduler(new OfflineHub(_folder, request =>
+            {
+                called.TrySetResult();
+                return Task.FromException<JObject>(new HttpRequestException("no route"));
+            }));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => scheduler.SplashProcess(true));
+
+            // ハブのバージョン確認の例外はタスクに残り、プロセスを落とさない
+            scheduler.StartPeriodicProcess();
+            await called.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await Task.Delay(500);
+        }
+
         /// <summary>
         /// オフラインで証明書の確認までに届く部品だけを持つ相手
         /// </summary>
-        private sealed class OfflineHub(string folder) : IEventSchedulerInitializer, ISQLiteAccessorInitializer
+        private sealed class OfflineHub(string folder, Func<JObject, Task<JObject>>? d2c = null) : IEventSchedulerInitializer, ISQLiteAccessorInitializer
         {
             public string GetFolderPath() => folder;
 
@@ -48,7 +66,7 @@ namespace BrivaVo.ConnectHub.Tests.Core
             public ILocalResourceAccessor GetSQLiteAccessorInstance() => new SQLiteAccessor(this);
 
             // クラウドに届かないときの D2C の答え
-            public Func<JObject, Task<JObject>> GetD2CInvokeFunction() => request => Task.FromResult(new JObject());
+            public Func<JObject, Task<JObject>> GetD2CInvokeFunction() => d2c ?? (request => Task.FromResult(new JObject()));
 
             public IAccountManager GetAccountManagerInterface() => throw new InvalidOperationException();
 

@@ -3,6 +3,8 @@ using BrivaVo.Common;
 
 namespace BrivaVo.ConnectHub.Tests.Printers
 {
+    // USB 検索の代役の設定は、開始のテストと同じプロセスの環境変数なので一緒に走らせない
+    [Collection("HubUdpPort")]
     public class DllManagerTests : IDisposable
     {
         private const string Address = "127.0.0.23", MachineId = "CD34-Y7_QQ54321", UsbSetting = "CONNECTHUB_STUB_USB_PRINTERS";

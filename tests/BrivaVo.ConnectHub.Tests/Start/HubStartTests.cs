@@ -25,6 +25,7 @@ namespace BrivaVo.ConnectHub.Tests.Start
         public void Dispose()
         {
             _printer.Dispose();
+            Environment.SetEnvironmentVariable("CONNECTHUB_STUB_USB_PRINTERS", null);
             _hubs.ForEach(x => TestHub.ReleaseUdpPort(x.Communication));
             SqliteConnection.ClearAllPools();
         }
@@ -70,9 +71,15 @@ namespace BrivaVo.ConnectHub.Tests.Start
             await TestHub.Until(async () => (await cloud.StateAsync(hub.AccountManager))["registrationlogs"]!.Any(x => (string?)x["kind"] == "connection"));
 
             // Offline, the next start restores it from the table with the downloaded DLLs.
+            var usb = Path.Combine(_folder, "usb.json");
+            File.WriteAllText(usb, """[{"driver": "Stand-in Driver", "symbolicname": "usb#stand-in#2", "deviceid": "MFG:Stand-in;MDL:EF56-Z1;SN:RR90002;VER:3.0.0;"}]""");
+            Environment.SetEnvironmentVariable("CONNECTHUB_STUB_USB_PRINTERS", usb);
             var (offline, offlineConsole, _) = await StartHub(false, true);
             Assert.True(await offlineConsole.RunSplash(false));
             Assert.Equal(Address, offline.PrinterCommander.PrinterList[MachineId].GetPort().ToString());
+            // Its periodic USB search registers the USB printer for the USB connection.
+            await TestHub.Until(() => offline.PrinterCommander.PrinterList.TryGetValue("EF56-Z1_RR90002", out var model)
+                && model.ConnectionSettings == PrinterConnectSettingsEnum.USB);
         }
 
         [Fact]
