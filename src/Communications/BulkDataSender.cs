@@ -36,7 +36,6 @@ namespace BrivaVo.ConnectHub.Core.Communications {
                 // Missing fields default to port 0, an empty payload and an empty process id.
                 var port = data["port"]?.ToObject<int>() ?? 0;
                 byte[] sentData;
-                sentData = Convert.FromBase64String(data["data"]?.ToObject<string>() ?? string.Empty);
                 var processid = data["id"]?.ToObject<string>() ?? string.Empty;
 
                 TcpClient? tcp = null;
@@ -45,16 +44,17 @@ namespace BrivaVo.ConnectHub.Core.Communications {
                 var progress = 0;
 
                 try {
+                    sentData = Convert.FromBase64String(data["data"]?.ToObject<string>() ?? string.Empty);
                     tcp = new TcpClient();
                     var address = GetIPAddress(machineid);
                     // The connection waits at most 10 seconds; a refused or failed connection
                     // throws from EndConnect and is reported as OFFLINE.
                     var ar = tcp.BeginConnect(address, port, null, null);
                     var wait = ar.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10));
-                    tcp.EndConnect(ar);
                     if (wait == false) {
                         throw new Exception("Failed to connect.");
                     }
+                    tcp.EndConnect(ar);
 
                     // A 0 percent report goes out once connected, before any data.
                     ProgressProcessSocket(machineid, processid, progress);

@@ -85,7 +85,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 
       // 送信
       // Socketインスタンス作成
-      var soc = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+      using var soc = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
       // Both timeouts are in milliseconds. An expired receive timeout surfaces as a
       // SocketException from ReceiveFrom and is reported as -1.
       soc.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, sendtimeout);   // ms

@@ -56,7 +56,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 				}
 
 				string mib = BrivaVo.Common.Utility.JsonParser.ToObject<string>(data["mib"]);
-				uint[] arrMib = mib?.Split('.').Select(x => Convert.ToUInt32(x)).ToArray() ?? Array.Empty<uint>();
+				uint[] arrMib = mib?.Split('.', StringSplitOptions.RemoveEmptyEntries).Select(x => Convert.ToUInt32(x)).ToArray() ?? Array.Empty<uint>();
 
 				var byteRspn = new byte[1024];
 				var retryCount = 3;

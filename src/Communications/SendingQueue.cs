@@ -153,9 +153,14 @@ namespace BrivaVo.ConnectHub.Core.Communications {
                                                 // other machines; the result is reported and the 50
                                                 // ms timer started only afterwards.
                                                 _ = Task.Run(async () => {
-                                                    SendResult result = await sender.Send(queue.Key, command);
-                                                    _setSendResult(queue.Key, result);
-                                                    timer.StartTimer();
+                                                    try {
+                                                        SendResult result = await sender.Send(queue.Key, command);
+                                                        _setSendResult(queue.Key, result);
+                                                    }
+                                                    finally {
+                                                        // 送り手が例外を投げても次のコマンドへ進む
+                                                        timer.StartTimer();
+                                                    }
                                                 });
                                                 break;
                                             }

@@ -59,6 +59,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 				var ip = GetIPAddress(machineid);
 				if (ip.Equals(new IPAddress(new byte[] { 0, 0, 0, 0 })))
 				{
+					tcpClient.Close();
 					return Task.FromResult(SendResult.OFFLINE);
 				}
 				var result = tcpClient.BeginConnect(ip, 9500, null, null);
@@ -66,13 +67,13 @@ namespace BrivaVo.ConnectHub.Core.Communications
 				// waits for 5 second max
 				var success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
 
-				// ends connecting
-				tcpClient.EndConnect(result);
-
 				if (!success)
 				{
 					throw new Exception("Failed to connect.");
 				}
+
+				// ends connecting
+				tcpClient.EndConnect(result);
 
 				// get network stream
 				stream = tcpClient.GetStream();

@@ -21,8 +21,8 @@ namespace BrivaVo.ConnectHub.Core.Communications
 
 		#region imports & Marcos
 
-		[DllImport("winspool.drv", SetLastError = true)]
-		private static extern bool ClosePrinter(IntPtr hPrinter);
+		[DllImport("kernel32", SetLastError = true)]
+		private static extern bool CloseHandle(IntPtr hObject);
 
 		[DllImport("kernel32", SetLastError = true)]
 		private static extern IntPtr CreateFile(string FileName, uint DesiredAccess, uint ShareMode, uint SecurityAttributes, uint CreationDisposition, uint FlagsAndAttributes, int hTemplateFile);
@@ -102,7 +102,10 @@ namespace BrivaVo.ConnectHub.Core.Communications
 
 			var dwIoControlCode = CTL_CODE(FILE_DEVICE_PARALLEL_PORT, 0x3, METHOD_BUFFERED, FILE_ANY_ACCESS);
 
-			if (DeviceIoControl(deviceOut, dwIoControlCode, IntPtr.Zero, 0, outBuffer, outBufferSize, out int outBytes, IntPtr.Zero))
+			var ioResult = DeviceIoControl(deviceOut, dwIoControlCode, IntPtr.Zero, 0, outBuffer, outBufferSize, out int outBytes, IntPtr.Zero);
+			// 排他で開いたので、成否にかかわらず閉じる
+			ClosePort(deviceOut);
+			if (ioResult)
 			{
 			}
 			else
@@ -148,7 +151,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 
 		private bool ClosePort(IntPtr handle)
 		{
-			return ClosePrinter(handle);
+			return CloseHandle(handle);
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using BrivaVo.Common;
 using BrivaVo.ConnectHub.Core.Cloud.IoTHub;
 using BrivaVo.ConnectHub.Core.Communications;
@@ -62,6 +63,25 @@ namespace BrivaVo.ConnectHub.Tests.Core
             var data = new JObject { ["port"] = 9, ["data"] = "AAEC", ["id"] = "job2" };
             Assert.Equal(SendResult.OFFLINE, await sender.Send("m1", new SocketCommand { protcol = "bulk", data = data }));
             Assert.True(JToken.DeepEquals(new JObject { ["type"] = "result", ["parameter"] = false, ["processid"] = "job2" }, Assert.Single(reports)));
+        }
+
+        [Fact]
+        public async Task UnansweredConnectGivesUp()
+        {
+            // 受け付け待ちが一杯のリスナーは SYN に答えないので、接続は終わらない
+            var listener = new TcpListener(Ip("127.0.0.16"), 9500);
+            listener.Start(0);
+            using var queued = new TcpClient("127.0.0.16", 9500);
+            try
+            {
+                var ui = Task.Run(() => new UICommandSender((id, c) => { }, id => Ip("127.0.0.16")).Send("m1", new SocketCommand { protcol = "uicommand", data = new byte[] { 1 } }));
+                var bulk = Task.Run(() => new BulkDataSender((id, c) => { }, id => Ip("127.0.0.16")).Send("m1", new SocketCommand { protcol = "bulk", data = new JObject { ["port"] = 9500 } }));
+                Assert.Equal([SendResult.OFFLINE, SendResult.OFFLINE], await Task.WhenAll(ui, bulk).WaitAsync(TimeSpan.FromSeconds(20)));
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Net;
 using BrivaVo.Common;
 using BrivaVo.ConnectHub.Core.Communications;
+using Newtonsoft.Json.Linq;
 
 namespace BrivaVo.ConnectHub.Tests.Core
 {
@@ -26,6 +27,7 @@ namespace BrivaVo.ConnectHub.Tests.Core
             var enqueue = queue.GetEnqueueFunction("m1")!;
             enqueue(new SocketCommand { protcol = "uicommand", data = new byte[] { 1 } });
             enqueue(new SocketCommand { data = new byte[] { 9 } });
+            enqueue(new SocketCommand { protcol = "snmp", data = new JObject { ["mib"] = "x" } });  // 送り手が例外を投げる
             enqueue(new SocketCommand { protcol = "uicommand", data = new byte[] { 2 } });
             enqueue(new SocketCommand { protcol = "uicommand", data = new byte[] { 3 } });
 
