@@ -743,6 +743,11 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                         {
                             _ = CreateColumns.Append("NULL");
                         }
+                        else
+                        {
+                            // NUMERIC や DATETIME などは既定値の式をそのまま使う
+                            _ = CreateColumns.Append($"{column.default_value}");
+                        }
                     }
                     // Existing key columns are gathered so both the temporary and the rebuilt
                     // table keep them in their primary key.
@@ -803,7 +808,8 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                 // The rebuild runs as one multi-statement command: copy the kept columns into
                 // temp_table, drop the original, recreate it under the same name with kept plus
                 // added columns, copy the rows back and drop temp_table; copied rows take defaults
-                // or NULL in added columns.
+                // or NULL in added columns. It runs in one transaction, so a failing step leaves
+                // the original table as it was.
                 command.CommandText = $"CREATE TABLE temp_table({CreateColumns}); " +
                                       $"INSERT INTO temp_table({TemporaryCOumnName}) SELECT {TemporaryCOumnName} FROM {QuoteIdentifier(title)}; " +
                                       $"DROP TABLE {QuoteIdentifier(title)}; " +
@@ -812,7 +818,10 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                                       $"DROP TABLE temp_table; "
                                         ;
 
+                using SqliteTransaction transaction = db.BeginTransaction();
+                command.Transaction = transaction;
                 await command.ExecuteNonQueryAsync();
+                transaction.Commit();
                 command.Dispose();
                 db.Close();
             }
@@ -854,9 +863,9 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                 for (int i = 0; i < particular.Data.Count; i++)
                 {
                     particularPartOfSqlCommand.Append(i == 0 ? " WHERE " : " AND ");
-                    // The filter uses @PARTICULAR_DATA{i} and is reused both inside each subquery
-                    // and in each outer WHERE, so every statement reads from and writes to the
-                    // same rows; with no filter every row is updated.
+                    // The filter uses @PARTICULAR_DATA{i} and is reused in each statement's
+                    // WHERE, so every statement edits the JSON of each matched row in that row;
+                    // with no filter every row is updated.
                     particularPartOfSqlCommand.Append($"{QuoteIdentifier(particular.Data[i].Title)} = @PARTICULAR_DATA{i}");
                 }
                 StringBuilder sqlCommandBuilder = new();
@@ -867,25 +876,25 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                     // SQLite stores them as a nested JSON value instead of a quoted string.
                     if (resourceLists.Data[i].Data?.ToString() is not null && JsonParser.IsJson<JToken>(resourceLists.Data[i].Data?.ToString()))
                     {
-                        path = $"{QuoteIdentifier(resourceLists.Data[i].Title)} = (SELECT json_set({QuoteIdentifier(resourceLists.Data[i].Title)}, @RESOURCE_PATH{i}, json(@RESOURCE_DATA{i})) FROM {QuoteIdentifier(title)} {particularPartOfSqlCommand})";
+                        path = $"{QuoteIdentifier(resourceLists.Data[i].Title)} = json_set({QuoteIdentifier(resourceLists.Data[i].Title)}, @RESOURCE_PATH{i}, json(@RESOURCE_DATA{i}))";
                     }
                     else if (resourceLists.Data[i].Data is bool)
                     {
                         // A bool is written as lowercase true or false inside json(...) so it
                         // lands as a JSON boolean rather than the integer 1 or 0 a bound bool
                         // would give.
-                        path = $"{QuoteIdentifier(resourceLists.Data[i].Title)} = (SELECT json_set({QuoteIdentifier(resourceLists.Data[i].Title)}, @RESOURCE_PATH{i}, json('{resourceLists.Data[i].Data?.ToString()?.ToLower()}')) FROM {QuoteIdentifier(title)} {particularPartOfSqlCommand})";
+                        path = $"{QuoteIdentifier(resourceLists.Data[i].Title)} = json_set({QuoteIdentifier(resourceLists.Data[i].Title)}, @RESOURCE_PATH{i}, json('{resourceLists.Data[i].Data?.ToString()?.ToLower()}'))";
                     }
                     else
                     {
                         // Any other value is bound directly, so numbers and plain strings are
                         // stored as JSON numbers and strings.
-                        path = $"{QuoteIdentifier(resourceLists.Data[i].Title)} = (SELECT json_set({QuoteIdentifier(resourceLists.Data[i].Title)}, @RESOURCE_PATH{i}, @RESOURCE_DATA{i}) FROM {QuoteIdentifier(title)} {particularPartOfSqlCommand})";
+                        path = $"{QuoteIdentifier(resourceLists.Data[i].Title)} = json_set({QuoteIdentifier(resourceLists.Data[i].Title)}, @RESOURCE_PATH{i}, @RESOURCE_DATA{i})";
                     }
                     // Example: Title Config, SubTitle mode, filter Id gives UPDATE "T" SET
-                    // "Config" = (SELECT json_set("Config", @RESOURCE_PATH0, ...) FROM "T" WHERE
-                    // "Id" = @PARTICULAR_DATA0) WHERE "Id" = @PARTICULAR_DATA0; json_set adds the
-                    // key if missing and replaces it if present.
+                    // "Config" = json_set("Config", @RESOURCE_PATH0, ...) WHERE "Id" =
+                    // @PARTICULAR_DATA0; json_set adds the key if missing and replaces it if
+                    // present.
                     _ = sqlCommandBuilder.Append($"UPDATE {QuoteIdentifier(title)} SET {path} {particularPartOfSqlCommand};");
                 }
 
@@ -912,14 +921,15 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                     _ = updateCommand.Parameters.AddWithValue($"@RESOURCE_DATA{i}", resourceLists.Data[i].Data);
                 }
 
-                // Execution errors are caught and ignored, and every path that reaches this point
-                // returns true, so the result does not show whether any key changed.
+                // An execution error, e.g. a missing column or invalid JSON, returns false; true
+                // does not show whether any row matched.
                 try
                 {
                     await updateCommand.ExecuteNonQueryAsync();
                 }
                 catch (Exception)
                 {
+                    return false;
                 }
                 finally
                 {

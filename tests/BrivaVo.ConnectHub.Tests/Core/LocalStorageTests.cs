@@ -97,6 +97,29 @@ namespace BrivaVo.ConnectHub.Tests.Core
             var rows = await _db.ReadData("P", new ResourceList());
             Assert.Equal("{\"a\":{\"b\":\"text\"},\"c\":{\"x\":1},\"d\":true}", Value(rows.Single(r => Value(r, "Id") == "p1"), "Config"));
             Assert.Equal("{\"a\":{\"b\":1}}", Value(rows.Single(r => Value(r, "Id") == "p2"), "Config"));
+
+            // 絞り込みなしでは各行が自分の JSON を編集する; 無い列は false
+            var one = new JsonResourceList();
+            one.Data.Add(new ResourceList.Resource { Title = "Config", SubTitle = "e", Data = 1 });
+            Assert.True(await _db.UpdateData("P", new ResourceList(), one));
+            Assert.Equal("{\"a\":{\"b\":1},\"e\":1}", Value(Assert.Single(await _db.ReadData("P", List(("Id", "p2")))), "Config"));
+            one.Data[0].Title = "Missing";
+            Assert.False(await _db.UpdateData("P", List(("Id", "p1")), one));
+        }
+
+        [Fact]
+        public async Task RebuildKeepsTypedDefaultsAndRowsWhenItFails()
+        {
+            var columns = List(("Level", 0));
+            columns.Data[0].DataType = "NUMERIC";
+            await _db.Initialize("P", List(("Id", null)), columns);
+            await _db.CreateData("P", List(("Id", "p1")));
+            await _db.CreateData("P", List(("Id", "p2")));
+            Assert.True(await _db.UpdateResource("P", new ResourceList(), new ResourceList(), List(("Note", null))));
+
+            // 既定値が重なるキー列への作り直しは失敗し、元の行は残る
+            await Assert.ThrowsAsync<SqliteException>(() => _db.UpdateResource("P", List(("Id", null)), List(("Slot", "s")), new ResourceList()));
+            Assert.Equal(2, (await _db.ReadData("P", new ResourceList())).Count);
         }
     }
 }
