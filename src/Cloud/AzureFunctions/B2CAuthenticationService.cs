@@ -227,11 +227,16 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
                 }
                 catch (MsalUiRequiredException)
                 {
-                    // If no policy succeeds, the fields stay on the last client probed and the
+                    // If no policy succeeds, the fields go back to sign-in below and the
                     // latch stays false, so the next call probes again.
                     continue;
                 }
             }
+
+            // どのポリシーでも取れなければ、開始時のサインインに戻す
+            _pca = _pcas[B2CConstants.PolicySignIn];
+            _userFlow = B2CConstants.PolicySignIn;
+            _authorityUri = B2CConstants.AuthoritySignIn;
         }
 
         private async Task<CompanyContext> AquireCompanyContext()

@@ -173,6 +173,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
         private string UserName = string.Empty;
         private bool IsNeedUpdateDeviceTwin = false;
         private DeviceClient? deviceClient = null;
+        private CancellationTokenSource? _periodicUpdateCancel;
         private int _firmwareUpdateRemainSeconds = -1;
         private readonly string _storageAccountName = "<storage-account-name>";
 
@@ -211,6 +212,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
 
             PCName = Environment.MachineName;
             UserName = Environment.UserName;
+            var periodicUpdateCancel = _periodicUpdateCancel = new CancellationTokenSource();
 
             Task.Run(async () =>
             {
@@ -229,12 +231,13 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                         return;
                     }
 
-                    Task.Run(() => PeriodicUpdate());
+                    Task.Run(() => PeriodicUpdate(periodicUpdateCancel.Token));
                     _accountManager!.AddSignInChangedNotification(SignInChangedNotificationHandler);
                     _initializer?.SetPrinterListChangedNotificationHandler(PrinterListChangedNotificationHandler);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Log.logger.Error($"IoT Hub initialization failed. ({e.Message})");
                 }
             });
         }
@@ -249,6 +252,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
             if (deviceClient != null)
             {
                 await deviceClient.DisposeAsync();
+                deviceClient = null;
             }
 
             // 変数の初期化
@@ -256,6 +260,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
             UserName = string.Empty;
             PCDeviceID = string.Empty;
             IsNeedUpdateDeviceTwin = false;
+            _periodicUpdateCancel?.Cancel();
 
             Machines.Clear();
             _registryManager = null;
@@ -349,10 +354,10 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
             }
         }
 
-        private async Task PeriodicUpdate()
+        private async Task PeriodicUpdate(CancellationToken cancel)
         {
             var lastUpdateTime = DateTimeOffset.Now;
-            while (true)
+            while (!cancel.IsCancellationRequested)
             {
                 double span = 1;
                 if (span <= (DateTimeOffset.Now.Subtract(lastUpdateTime)).TotalHours)
@@ -624,6 +629,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                 }
                 model.PropertyChanged += notificationFunction;
                 if (action(command, (result, details) => {
+                    model.PropertyChanged -= notificationFunction;
                     _executeCallbackProcess?.Invoke(result, details);
                     _executeCallbackProcess = null;
                 }))
@@ -732,7 +738,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                         Func<JObject, Action<bool, JObject>, bool>? method = _initializer!.GetPrinterModelRequestFunction(machineid);
                         JObject? bodyObject = JsonConvert.DeserializeObject<JObject>(_initializer!.GetPrinterParameter(machineid)?.GetParameterJsonString() ?? string.Empty) ?? new JObject();
                         DateTimeOffset uploadDateTime = DateTimeOffset.Now;
-                        var assemblyVersion = method?.GetType().Assembly.GetName().Version?.ToString() ?? "1.0.0.0";
+                        var assemblyVersion = method?.Target?.GetType().Assembly.GetName().Version?.ToString() ?? "1.0.0.0";
                         bodyObject.Add("MachineID", machineid);
                         bodyObject.Add("UploadDateTime", uploadDateTime);
                         bodyObject.Add("FormatVersion", assemblyVersion);
@@ -1266,6 +1272,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                         try
                         {
                             success = true;
+                            result = (int)PATCH_SETTINGS_ERROR_RESULT.NO_ERROR;
 
                             foreach (KeyValuePair<string, object> x in settings)
                             {
@@ -1416,7 +1423,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                 }
                 var nickname = arg["nickname"]?.ToString() ?? string.Empty;
                 var machineid = arg["machineid"]?.ToString() ?? string.Empty;
-                if (!string.IsNullOrEmpty(nickname) || !string.IsNullOrEmpty(machineid))
+                if (!string.IsNullOrEmpty(nickname) && !string.IsNullOrEmpty(machineid))
                 {
                     var model = _initializer!.GetPrinterModel(machineid);
                     if (model != null)

@@ -16,7 +16,10 @@ namespace BrivaVo.ConnectHub.Tests.Cloud
             var manager = new AzureAccountManager();
             var changes = new List<bool>();
             manager.AddSignInChangedNotification(changes.Add);
+            // A silent sign-in with no account first does not keep the token from the sign-in after it.
+            Assert.False((await manager.CompanyContext()).IsSignin);
             Assert.True(await manager.SignIn(new TestWebUi(email)));
+            Assert.NotEmpty(await manager.AccessToken());
             var context = await manager.CompanyContext();
             Assert.Equal((true, email, "Alice Example"), (context.IsSignin, context.EmailAddress, context.CompanyName));
             // The cloud takes the access token and maps it to the user's oid.

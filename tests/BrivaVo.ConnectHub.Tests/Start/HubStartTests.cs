@@ -151,6 +151,11 @@ namespace BrivaVo.ConnectHub.Tests.Start
             // The twin reports the registered machine ids (updated by the hub's periodic twin update).
             await TestHub.Until(async () => JObject.Parse(await client.GetStringAsync($"devices/{device}/twin"))["reported"]?["machineid"]?.Any(x => (string?)x == MachineId) == true, 800);
             await TestHub.Until(() => Task.FromResult(model.Nickname == "Lobby"), 800);
+
+            // Finalized and initialized again, the hub answers direct methods once more.
+            await hub.IoTHubDevices.FinalizeIoTHub();
+            hub.IoTHubDevices.InitializeIoTHub();
+            await TestHub.Until(async () => (await client.PostAsync($"devices/{device}/methods/GetStatuses", new StringContent("{}"))).IsSuccessStatusCode);
         }
 
         [Fact]
