@@ -78,7 +78,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
       var packet = new byte[1024];
       // 暫定処置、今後切り替えられる可能性がある。サーバー側のMIB定義、理解しきれなかった
       if (community == "")
-      { community = "public"; }
+      { community = DEFAULT_COMMUNITY; }
 
       // SNMPリクエスト作成
       var packetsize = MakeSnmpSendPacket(packet, request, mibdata, community);
@@ -162,19 +162,19 @@ namespace BrivaVo.ConnectHub.Core.Communications
 
         mibCode.AddRange(tmpdata);
       }
-      var mibdataInt = mibCode.ToArray();
+      var mibBytes = mibCode.ToArray();
 
       #endregion mibバイナリ化
 
-      var mibdatasize = mibdataInt.Length;
+      var mibdatasize = mibBytes.Length;
 
-      var comunbyte = Encoding.ASCII.GetBytes(community);
-      var comunsize = comunbyte.Length;
+      var communityBytes = Encoding.ASCII.GetBytes(community);
+      var communitySize = communityBytes.Length;
 
       // 29 is exactly the number of fixed tag, length and value bytes written below, so packetsize
       // equals idx at the end. E.g. "public" (6 bytes) with a 10-byte OID gives 45, and an outer
       // length byte of 43.
-      var packetsize = 29 + comunsize + mibdatasize;//29はすこし大きめなのは辻褄合わせ, ASN.1の規格での決め事は現れるごとに +2
+      var packetsize = 29 + communitySize + mibdatasize;//29はすこし大きめなのは辻褄合わせ, ASN.1の規格での決め事は現れるごとに +2
 
       var idx = 0;
       // ヘッダ
@@ -190,9 +190,9 @@ namespace BrivaVo.ConnectHub.Core.Communications
       packet[idx++] = SNMP_VERSION_1;
       //  COMMUNITY STR ASN_OCTET_STR固定, 可変長(バイナリ変換後), コミュニティデータ
       packet[idx++] = ASN_OCTET_STR;
-      packet[idx++] = Convert.ToByte(comunsize);
-      for (var i = 0; i < comunbyte.Length; i++)
-      { packet[idx++] = comunbyte[i]; }
+      packet[idx++] = Convert.ToByte(communitySize);
+      for (var i = 0; i < communityBytes.Length; i++)
+      { packet[idx++] = communityBytes[i]; }
       // SNMP REQUEST
       //  リクエスト: SNMP_MSG_GET 4ビットで読みだしだったから？
       if (request == "get")
@@ -231,7 +231,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
       packet[idx++] = ASN_OBJECT_ID;
       packet[idx++] = Convert.ToByte(mibdatasize);//可変長なのでバイナリ変換後
       for (var i = 0; i < mibdatasize; i++)
-      { packet[idx++] = mibdataInt[i]; }
+      { packet[idx++] = mibBytes[i]; }
       packet[idx++] = ASN_NULL;
       packet[idx++] = 0;
 

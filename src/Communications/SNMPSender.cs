@@ -38,7 +38,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 			IPAddress ip = _ipAddressGetFunction(machineid);
 			// An all-zero address from the lookup means the machine counts as offline, so no
 			// packet is sent and the callback is not invoked.
-			if(ip.Equals(new IPAddress(new byte[] { 0, 0, 0, 0 })))
+			if(ip.Equals(IPAddress.Any))
 			{
 				return Task.FromResult(SendResult.OFFLINE);
 			}
@@ -104,50 +104,50 @@ namespace BrivaVo.ConnectHub.Core.Communications
 
 			// SEQUENCE (SNMP Message)。以下8バイトは必ず固定的
 			// 30 xx 02 01 00 04 xx 70 75 62 6C 69 63 (32バイト)
-			if (!TryReadByte(recvBytes, limit, 1, out var wk2)) return;
+			if (!TryReadByte(recvBytes, limit, 1, out var lengthByte)) return;
 			// A length byte above 0x80 is in long form, where its low bits count the further
 			// length bytes that follow; that count shifts every later offset. E.g. 0x81 adds 1,
 			// while 0x30 or 0x80 adds 0.
-			var len1 = (SNMPProtocol.ASN_LONG_LEN < wk2) ? wk2 - SNMPProtocol.ASN_LONG_LEN : 0;
-			if (!TryReadByte(recvBytes, limit, 3 + len1, out var len2)) return;
-			int startpos = len1 + len2;
-			if (!TryReadByte(recvBytes, limit, 5 + startpos, out var len3)) return;
-			startpos += len3;
+			var messageExtraLength = (SNMPProtocol.ASN_LONG_LEN < lengthByte) ? lengthByte - SNMPProtocol.ASN_LONG_LEN : 0;
+			if (!TryReadByte(recvBytes, limit, 3 + messageExtraLength, out var versionLength)) return;
+			int startpos = messageExtraLength + versionLength;
+			if (!TryReadByte(recvBytes, limit, 5 + startpos, out var communityLength)) return;
+			startpos += communityLength;
 
 			// GetResponse-PDU
 			// xx xx xx xx 02 01 00 04 01 00 30 xx xx xx
-			if (!TryReadByte(recvBytes, limit, 7 + startpos, out wk2)) return;
-			var len4 = (SNMPProtocol.ASN_LONG_LEN < wk2) ? wk2 - SNMPProtocol.ASN_LONG_LEN : 0;
-			startpos += len4;
+			if (!TryReadByte(recvBytes, limit, 7 + startpos, out lengthByte)) return;
+			var pduExtraLength = (SNMPProtocol.ASN_LONG_LEN < lengthByte) ? lengthByte - SNMPProtocol.ASN_LONG_LEN : 0;
+			startpos += pduExtraLength;
 
 			// request-id
-			if (!TryReadByte(recvBytes, limit, 9 + startpos, out var len5)) return;
-			startpos += len5;
+			if (!TryReadByte(recvBytes, limit, 9 + startpos, out var requestIdLength)) return;
+			startpos += requestIdLength;
 
 			// error-status
-			if (!TryReadByte(recvBytes, limit, 11 + startpos, out var len6)) return;
-			startpos += len6;
+			if (!TryReadByte(recvBytes, limit, 11 + startpos, out var errorStatusLength)) return;
+			startpos += errorStatusLength;
 
 			// error-index
-			if (!TryReadByte(recvBytes, limit, 13 + startpos, out var len7)) return;
-			startpos += len7;
+			if (!TryReadByte(recvBytes, limit, 13 + startpos, out var errorIndexLength)) return;
+			startpos += errorIndexLength;
 
 			// varbind-list
-			if (!TryReadByte(recvBytes, limit, 15 + startpos, out var len8)) return;
-			var len9 = (SNMPProtocol.ASN_LONG_LEN < len8) ? len8 - SNMPProtocol.ASN_LONG_LEN : 0;
-			startpos += len9;
+			if (!TryReadByte(recvBytes, limit, 15 + startpos, out var varbindListLengthByte)) return;
+			var varbindListExtraLength = (SNMPProtocol.ASN_LONG_LEN < varbindListLengthByte) ? varbindListLengthByte - SNMPProtocol.ASN_LONG_LEN : 0;
+			startpos += varbindListExtraLength;
 
 			// varbind
-			if (!TryReadByte(recvBytes, limit, 17 + startpos, out var len10)) return;
-			var len11 = (SNMPProtocol.ASN_LONG_LEN < len10) ? len10 - SNMPProtocol.ASN_LONG_LEN : 0;
-			startpos += len11;
+			if (!TryReadByte(recvBytes, limit, 17 + startpos, out var varbindLengthByte)) return;
+			var varbindExtraLength = (SNMPProtocol.ASN_LONG_LEN < varbindLengthByte) ? varbindLengthByte - SNMPProtocol.ASN_LONG_LEN : 0;
+			startpos += varbindExtraLength;
 
 			// anyids
-			if (!TryReadByte(recvBytes, limit, 19 + startpos, out var len12)) return;
-			startpos += len12;
-			if (!TryReadByte(recvBytes, limit, 21 + startpos, out wk2)) return;
-			var len13 = (SNMPProtocol.ASN_LONG_LEN < wk2) ? wk2 - SNMPProtocol.ASN_LONG_LEN : 0;
-			startpos += len13;
+			if (!TryReadByte(recvBytes, limit, 19 + startpos, out var oidLength)) return;
+			startpos += oidLength;
+			if (!TryReadByte(recvBytes, limit, 21 + startpos, out lengthByte)) return;
+			var valueExtraLength = (SNMPProtocol.ASN_LONG_LEN < lengthByte) ? lengthByte - SNMPProtocol.ASN_LONG_LEN : 0;
+			startpos += valueExtraLength;
 
 			// 取りたいmib情報は残りだけ
 			int mibdatapos = (22 + startpos);
