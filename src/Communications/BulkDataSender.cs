@@ -40,7 +40,6 @@ namespace BrivaVo.ConnectHub.Core.Communications {
 
                 TcpClient? tcp = null;
                 NetworkStream? ns = null;
-                System.IO.MemoryStream? ms = null;
                 var progress = 0;
 
                 try {
@@ -112,9 +111,6 @@ namespace BrivaVo.ConnectHub.Core.Communications {
                     }
                     if (ns != null) {
                         ns.Close();
-                    }
-                    if(ms != null) {
-                        ms.Close();
                     }
                 }
             }

@@ -18,7 +18,7 @@ using static BrivaVo.Common.Constants;
 
 namespace BrivaVo.ConnectHub.Core.Communications {
     public class Communication {
-        private UDPReceiver UdpReciever;
+        private UDPReceiver UdpReceiver;
         public SendingQueue SendingQueue;
         private readonly ICommunicationInitializer _initializer;
 
@@ -26,7 +26,7 @@ namespace BrivaVo.ConnectHub.Core.Communications {
             _initializer = initializer;
 
             // The receiver is given the command processor and the IP-to-machine-id lookup.
-            UdpReciever = new UDPReceiver(ProcessSocketCommand, TranslateIPAddressToMachineid);
+            UdpReceiver = new UDPReceiver(ProcessSocketCommand, TranslateIPAddressToMachineid);
             // The queue's senders reach printers through these callbacks: machine id to IP address
             // for network senders, machine id to symbolic name for USB senders, and the DLLManager
             // getter for the panel APK sender.

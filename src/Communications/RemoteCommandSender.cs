@@ -47,7 +47,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 			}
 
 			var ip = GetIPAddress(machineid);
-			if (ip == null || ip.Equals(new IPAddress(new byte[] { 0, 0, 0, 0 })))
+			if (ip == null || ip.Equals(IPAddress.Any))
 			{
 				ProcessSocket(machineid, new SocketCommand { protcol = command.protcol });
 				return SendResult.OFFLINE;

@@ -57,7 +57,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 
 				// starts async connecting
 				var ip = GetIPAddress(machineid);
-				if (ip.Equals(new IPAddress(new byte[] { 0, 0, 0, 0 })))
+				if (ip.Equals(IPAddress.Any))
 				{
 					tcpClient.Close();
 					return Task.FromResult(SendResult.OFFLINE);
@@ -80,7 +80,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 				stream.ReadTimeout = 1000; // 1 seconds
 				stream.WriteTimeout = 1000; // 1 seconds
 
-				IPAddress clientIP = new IPAddress(new byte[] { 0, 0, 0, 0 });
+				IPAddress clientIP = IPAddress.Any;
 				if (tcpClient.Client.LocalEndPoint is IPEndPoint ipEndPoint)
 				{
 					clientIP = ipEndPoint.Address;
@@ -92,36 +92,36 @@ namespace BrivaVo.ConnectHub.Core.Communications
 
 				// command body
 				byte size = (byte)(cmd.Length + ipNums.Length);
-				var s = new byte[size + 1];
-				s[0] = size;	//size
-				ipNums.CopyTo(s, 1);
-				cmd.CopyTo(s, (1 + ipNums.Length));
+				var packet = new byte[size + 1];
+				packet[0] = size;	//size
+				ipNums.CopyTo(packet, 1);
+				cmd.CopyTo(packet, (1 + ipNums.Length));
 
 				// write data to stream
-				stream.Write(s, 0, s.Length);
+				stream.Write(packet, 0, packet.Length);
 
 				// receives data
 				memoryStream = new MemoryStream();
-				var fuga = new byte[256];
-				var fugaCount = 0;
+				var chunk = new byte[256];
+				var readCount = 0;
 				// Reading stops on a zero-length read, or once a chunk's last byte is zero with no
 				// data pending. A read exceeding the 1 s timeout throws and is reported as
 				// OFFLINE.
 				do
 				{
-					fugaCount = stream.Read(fuga, 0, fuga.Length);
-					if (fugaCount == 0)
+					readCount = stream.Read(chunk, 0, chunk.Length);
+					if (readCount == 0)
 					{
 						break;
 					}
-					memoryStream.Write(fuga, 0, fugaCount);
+					memoryStream.Write(chunk, 0, readCount);
 				}
-				while (stream.DataAvailable || fuga[fugaCount - 1] != 0);
+				while (stream.DataAvailable || chunk[readCount - 1] != 0);
 
-				byte[] rtn = new byte[(int)memoryStream.Length];
+				byte[] received = new byte[(int)memoryStream.Length];
 				// GetBuffer can be longer than the written data, so only Length bytes are copied.
-				Array.Copy(memoryStream.GetBuffer(), rtn, rtn.Length);
-				var ack = System.Text.Encoding.UTF8.GetString(rtn, 0, rtn.Length);
+				Array.Copy(memoryStream.GetBuffer(), received, received.Length);
+				var ack = System.Text.Encoding.UTF8.GetString(received, 0, received.Length);
 				ack = ack.TrimEnd('\0');
 
 				tcpClient.Close();
@@ -147,8 +147,8 @@ namespace BrivaVo.ConnectHub.Core.Communications
 				}
 
 				// 応答データを通知する
-				var reply = new byte[rtn.Length - 1];
-				Array.Copy(rtn, reply, reply.Length);
+				var reply = new byte[received.Length - 1];
+				Array.Copy(received, reply, reply.Length);
 				var replyCommand = new SocketCommand
 				{
 					protcol = "uicommand",

@@ -19,7 +19,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 		private readonly Action<string, SocketCommand> _processSocketCommandFunction;
 		private readonly Func<string, string> _symbolGetFunction;
 
-		#region imports & Marcos
+		#region imports & Macros
 
 		[DllImport("kernel32", SetLastError = true)]
 		private static extern bool CloseHandle(IntPtr hObject);
@@ -81,7 +81,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 			var symbol = _symbolGetFunction(machineid);
 			if (string.IsNullOrEmpty(symbol))
 			{
-				// -- ereor ------
+				// -- error ------
 				var socketOutput = new SocketCommand { protcol = "usb_deviceid" };
 				_processSocketCommandFunction(machineid, socketOutput);
 				return SendResult.COMMAND_ERROR;
@@ -91,7 +91,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 			{
 				ClosePort(deviceOut);
 				deviceOut = IntPtr.Zero;
-				// -- ereor ------
+				// -- error ------
 				var socketOutput = new SocketCommand { protcol = "usb_deviceid" };
 				_processSocketCommandFunction(machineid, socketOutput);
 				return SendResult.OFFLINE;
@@ -111,7 +111,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
 			else
 			{
 				// read error
-				// -- ereor ------
+				// -- error ------
 				var socketOutput = new SocketCommand { protcol = "usb_deviceid" };
 				_processSocketCommandFunction(machineid, socketOutput);
 				return SendResult.OFFLINE;

@@ -99,7 +99,7 @@ namespace BrivaVo.ConnectHub.Tests.Printers
         /// </summary>
         public static void ReleaseUdpPort(Communication communication)
         {
-            var receiver = typeof(Communication).GetField("UdpReciever", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(communication);
+            var receiver = typeof(Communication).GetField("UdpReceiver", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(communication);
             (typeof(UDPReceiver).GetField("udpClient", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(receiver) as UdpClient)?.Dispose();
         }
 
