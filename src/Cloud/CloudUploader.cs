@@ -97,16 +97,16 @@ public class CloudUploader
             switch (method)
             {
                 case "Get":
-                    string requreString = endpoint;
+                    string requestString = endpoint;
                     // For GET, param becomes a string dictionary appended as a query string, e.g.
                     // endpoint "items" with param {"id":"5"} becomes "items?id=5"; an empty or
                     // unconvertible param leaves the endpoint unchanged.
                     var requestData = JsonParser.ToObject<IDictionary<string, string>>(param);
                     if(requestData != null && 0 < requestData.Count)
                     {
-                        requreString = QueryHelpers.AddQueryString(endpoint, requestData);
+                        requestString = QueryHelpers.AddQueryString(endpoint, requestData);
                     }
-                    req = new HttpRequestMessage(HttpMethod.Get, requreString);
+                    req = new HttpRequestMessage(HttpMethod.Get, requestString);
                     break;
 
                 case "Post":
@@ -265,7 +265,7 @@ public class CloudUploader
             var modelName = match.Groups["model"].Value;
             var serialNumber = match.Groups["serial"].Value;
             var url = string.Empty;
-            JObject jO;
+            JObject body;
 
             switch (JsonParser.ToObject<int?>(request["notify_type"]))
             {
@@ -278,7 +278,7 @@ public class CloudUploader
                     var uistate = JsonParser.ToObject<int?>(request["uistate"]);
                     var uidetail = JsonParser.ToObject<int?>(request["uidetail"]);
                     var uisequence = JsonParser.ToObject<long?>(request["uisequence"]);
-                    jO = new JObject()
+                    body = new JObject()
                     {
                         ["uistate"] = uistate,
                         ["uidetail"] = uidetail,
@@ -296,7 +296,7 @@ public class CloudUploader
                     {
                         return false;
                     }
-                    jO = new JObject()
+                    body = new JObject()
                     {
                         ["id"] = request["id"],
                         ["args"] = request["args"]
@@ -309,7 +309,7 @@ public class CloudUploader
 
             // The relative URL resolves against the "Notification" client's base address.
             var req = new HttpRequestMessage(HttpMethod.Post, url); 
-            req.Content = new StringContent(jO.ToString(), Encoding.UTF8, "application/json");
+            req.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await accountManager.AccessToken());
 
             try

@@ -86,7 +86,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
         }
 
         private JObject _subscriptionPlan = new JObject();
-        private string sengGridAPIKey = string.Empty;
+        private string sendGridAPIKey = string.Empty;
 
 
         public AzureAccountManager()
@@ -95,7 +95,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
         }
 
         /// <summary>
-        /// get AureAccount Access Token
+        /// get Azure account Access Token
         /// </summary>
         public async Task<string> AccessToken()
         {
@@ -210,12 +210,12 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
 
         public void SetSendGridAPIKey(string key)
         {
-            sengGridAPIKey = key;
+            sendGridAPIKey = key;
         }
 
         public string GetSendGridAPIKey()
         {
-            return sengGridAPIKey;
+            return sendGridAPIKey;
         }
 
         public void AddSignInChangedNotification(System.Action<bool> notifyAction)

@@ -70,7 +70,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
             try
             {
                 // we always sign in with Sign-In policy
-                return await AquireCompanyContext(B2CConstants.PolicySignIn);
+                return await AcquireCompanyContext(B2CConstants.PolicySignIn);
             }
             catch (MsalUiRequiredException)
             {
@@ -99,7 +99,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
             try
             {
                 // we always sign in with Sign-In policy
-                return await AquireCompanyContext(B2CConstants.PolicySignIn);
+                return await AcquireCompanyContext(B2CConstants.PolicySignIn);
             }
             catch (MsalUiRequiredException)
             {
@@ -125,7 +125,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
             {
                 // Probes each policy through SelectAuthority, then tries the selected one. Both
                 // exceptions below mean the user has to sign in again.
-                return await AquireCompanyContext();
+                return await AcquireCompanyContext();
             }
             catch (MsalUiRequiredException)
             {
@@ -154,7 +154,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
             {
                 // A silent attempt against the sign-up client comes first, so an existing sign-up
                 // session is reused without UI.
-                return await AquireCompanyContext(B2CConstants.PolicySignUp);
+                return await AcquireCompanyContext(B2CConstants.PolicySignUp);
             }
             catch (MsalUiRequiredException)
             {
@@ -173,14 +173,13 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
 
         public async Task<string> AccessToken()
         {
-            var scopes = B2CConstants.Scopes;
             // Uses whichever policy is currently selected. If the cache holds no account,
             // firstAccount is null and the library reports that UI is required.
             var firstAccount = (await _pca.GetAccountsAsync(_userFlow)).FirstOrDefault();
 
             try
             {
-                var result = await _pca.AcquireTokenSilent(scopes, firstAccount)
+                var result = await _pca.AcquireTokenSilent(B2CConstants.Scopes, firstAccount)
                     .WithB2CAuthority(_authorityUri)
                     .ExecuteAsync();
                 return result.AccessToken;
@@ -239,22 +238,21 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
             _authorityUri = B2CConstants.AuthoritySignIn;
         }
 
-        private async Task<CompanyContext> AquireCompanyContext()
+        private async Task<CompanyContext> AcquireCompanyContext()
         {
             await SelectAuthority();
 
-            var scopes = B2CConstants.Scopes;
             var firstAccount = (await _pca.GetAccountsAsync(_userFlow)).FirstOrDefault();
 
             // When no policy gave a silent token, this repeats the failing attempt, and its
             // MsalUiRequiredException goes back to SilentSignInAsync.
-            var result = await _pca.AcquireTokenSilent(scopes, firstAccount)
+            var result = await _pca.AcquireTokenSilent(B2CConstants.Scopes, firstAccount)
                                     .WithB2CAuthority(_authorityUri)
                                     .ExecuteAsync();
             return UpdateUserInfo(result);
         }
 
-        private async Task<CompanyContext> AquireCompanyContext(string userFlow)
+        private async Task<CompanyContext> AcquireCompanyContext(string userFlow)
         {
             // Works on the named client directly and leaves the selected-policy fields unchanged.
             var account = (await _pcas[userFlow].GetAccountsAsync(userFlow)).FirstOrDefault();

@@ -59,7 +59,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
                 // The file is written only after a change, so plain reads never touch it.
                 lock (FileLock)
                 {
-                    // reflect changesgs in the persistent store
+                    // reflect changes in the persistent store
                     File.WriteAllBytes(CacheFilePath, ProtectedData.Protect(args.TokenCache.SerializeMsalV3(),
                                                               null,
                                                               DataProtectionScope.CurrentUser));

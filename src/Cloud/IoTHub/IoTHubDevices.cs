@@ -1456,7 +1456,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
         {
             return Task.Run(() =>
             {
-                int noPlan = 0;
+                int notifiedCount = 0;
                 JObject? arg = JsonConvert.DeserializeObject<JObject>(methodRequest.DataAsJson);
                 if (arg == null)
                 {
@@ -1468,21 +1468,21 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                 }
 
                 // 各機種にモードを設定
-                foreach (var printer in _initializer!.GetDLLManagerInstance().moduleList)
+                foreach (var moduleControl in _initializer!.GetDLLManagerInstance().moduleList)
                 {
-                    if (printer is null)
+                    if (moduleControl is null)
                     {
                         continue;
                     }
-                    var method = printer?.GetType().GetMethod("NotifySubscription");
+                    var method = moduleControl.GetType().GetMethod("NotifySubscription");
                     if (method != null)
                     {
-                        method.Invoke(printer, new object[] { arg });
-                        noPlan++;
+                        method.Invoke(moduleControl, new object[] { arg });
+                        notifiedCount++;
                     }
                 }
                 var ret = new JObject();
-                ret["result"] = noPlan;
+                ret["result"] = notifiedCount;
                 _initializer!.GetAccountManagerInstance().SubscriptionPlan = arg;
                 Log.logger.Info($"Change subscription. Plan : {arg}");
                 return C2dResponse(JsonConvert.SerializeObject(ret));
