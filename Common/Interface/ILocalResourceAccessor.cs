@@ -23,7 +23,7 @@ namespace BrivaVo.Common.Interface
 
         Task<ResourceList> GetResourceTitle(string title);
 
-        Task<bool> UpdateResource(string title, ResourceList DropResouceLists, ResourceList AddResourceListsPrimary, ResourceList AddResourceListData);
+        Task<bool> UpdateResource(string title, ResourceList DropResourceLists, ResourceList AddResourceListsPrimary, ResourceList AddResourceListData);
 
         Task<bool> DeleteData(string title, ResourceList particular);
     }

@@ -450,7 +450,6 @@ namespace BrivaVo.ConnectHub.Core.Commander
                     if (Enum.TryParse(printer.Connection, out PrinterConnectSettingsEnum cs))
                     {
                         var setting = PrinterConnectSettingsEnum.Restricted;
-                        var printerModel = this.PrinterList[printer.MachineID];
                         // Every network-type stored value is turned into a request for Connect, so
                         // each start re-checks the cloud status. Serial and any other value are
                         // set directly with no cloud call.
@@ -652,7 +651,7 @@ namespace BrivaVo.ConnectHub.Core.Commander
             switch (e.PropertyName)
             {
                 case nameof(PrinterModel.ConnectionSettings):
-                    if ((sender as PrinterModel) is PrinterModel model)
+                    if (sender is PrinterModel model)
                     {
                         this.UpdatePrinterConnectionSettings(model.MachineID, model.ConnectionSettings);
                     }
@@ -661,7 +660,7 @@ namespace BrivaVo.ConnectHub.Core.Commander
                     ResourceList updateResource = new();
                     ResourceList searchResource = new();
 
-                    if ((sender as PrinterModel) is PrinterModel m)
+                    if (sender is PrinterModel m)
                     {
                         searchResource.Data.Add(new() { Title = MACHINEID_COLUMN, DataType = "TEXT", Data = m.MachineID });
                         // The port is saved as the text of GetPort().
@@ -676,7 +675,7 @@ namespace BrivaVo.ConnectHub.Core.Commander
                     ResourceList updateNickname = new();
                     ResourceList searchNickname = new();
 
-                    if ((sender as PrinterModel) is PrinterModel m2)
+                    if (sender is PrinterModel m2)
                     {
                         searchNickname.Data.Add(new() { Title = MACHINEID_COLUMN, DataType = "TEXT", Data = m2.MachineID });
                         updateNickname.Data.Add(new() { Title = NICKNAME_COLUMN, DataType = "TEXT", Data = m2.Nickname ?? string.Empty });
@@ -701,12 +700,12 @@ namespace BrivaVo.ConnectHub.Core.Commander
             }
 
             ResourceList updateResource = new();
-            ResourceList searcheResourece = new();
+            ResourceList searchResource = new();
 
             updateResource.Data.Add(new() { Title = CONNECTION_COLUMN, DataType = "INTEGER", Data = (int)setting });
-            searcheResourece.Data.Add(new() { Title = MACHINEID_COLUMN, DataType = "TEXT", Data = machineid });
+            searchResource.Data.Add(new() { Title = MACHINEID_COLUMN, DataType = "TEXT", Data = machineid });
 
-            return await this._accessor.UpdateData(REGISTERED_TABLE_NAME, searcheResourece, updateResource);
+            return await this._accessor.UpdateData(REGISTERED_TABLE_NAME, searchResource, updateResource);
         }
 
         /// <summary>

@@ -289,7 +289,7 @@ namespace BrivaVo.ConnectHub.Core.Dlls {
                                 // The constructor array must match a public constructor of the
                                 // type; any failure is swallowed and the scan moves to the next
                                 // type, so the first type that constructs wins.
-                                var module = Activator.CreateInstance(type, constructor) ?? null;
+                                var module = Activator.CreateInstance(type, constructor);
                                 if (module != null) {
                                     return Task.FromResult(module);
                                 }
@@ -302,7 +302,7 @@ namespace BrivaVo.ConnectHub.Core.Dlls {
                 }
             }
             // Reached when no type qualified or every construction failed.
-            return Task.FromResult<object>((object)null);
+            return Task.FromResult<object>(null);
         }
         #endregion
 

@@ -123,25 +123,25 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
 
                 ResourceList.Resource resource;
                 // CREATE
-                StringBuilder sqlComand = new();
+                StringBuilder sqlCommand = new();
                 for (int i = 0; i < primaryResourceLists.Data.Count; i++)
                 {
                     resource = primaryResourceLists.Data[i];
                     if (i != 0)
                     {
-                        sqlComand.Append(", ");
+                        sqlCommand.Append(", ");
                     }
                     // Each column is written as its quoted name followed by the caller's DataType
                     // text verbatim, e.g. "Id" INTEGER.
-                    sqlComand.Append($"{QuoteIdentifier(resource.Title)} {resource.DataType}");
+                    sqlCommand.Append($"{QuoteIdentifier(resource.Title)} {resource.DataType}");
 
                     if (resource.Data is not null)
                     {
-                        sqlComand.Append(" DEFAULT ");
+                        sqlCommand.Append(" DEFAULT ");
                         // String defaults become quoted literals; any other non-null value is
                         // inserted as its ToString text, so 5 gives DEFAULT 5 and "on" gives
                         // DEFAULT 'on'.
-                        sqlComand.Append(resource.Data.GetType() == typeof(string) ? QuoteText((string)resource.Data) : $"{resource.Data}");
+                        sqlCommand.Append(resource.Data.GetType() == typeof(string) ? QuoteText((string)resource.Data) : $"{resource.Data}");
                     }
                 }
 
@@ -149,13 +149,13 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                 for (int i = 0; i < resourceLists.Data.Count; i++)
                 {
                     resource = resourceLists.Data[i];
-                    sqlComand.Append(" ,");
-                    sqlComand.Append($"{QuoteIdentifier(resource.Title)} {resource.DataType}");
+                    sqlCommand.Append(" ,");
+                    sqlCommand.Append($"{QuoteIdentifier(resource.Title)} {resource.DataType}");
 
                     if (resource.Data is not null)
                     {
-                        sqlComand.Append(" DEFAULT ");
-                        sqlComand.Append(resource.Data.GetType() == typeof(string) ? QuoteText((string)resource.Data) : $"{resource.Data}");
+                        sqlCommand.Append(" DEFAULT ");
+                        sqlCommand.Append(resource.Data.GetType() == typeof(string) ? QuoteText((string)resource.Data) : $"{resource.Data}");
                     }
                 }
 
@@ -175,7 +175,7 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                 SqliteCommand createCommand = new()
                 {
                     Connection = db,
-                    CommandText = $"CREATE TABLE IF NOT EXISTS {QuoteIdentifier(title)}({sqlComand}, PRIMARY KEY({primaryKeys}))"
+                    CommandText = $"CREATE TABLE IF NOT EXISTS {QuoteIdentifier(title)}({sqlCommand}, PRIMARY KEY({primaryKeys}))"
                 };
 
                 // Any exception from executing the CREATE returns false; the finally still
@@ -560,11 +560,10 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                 while (query.Read())
                 {
                     //テーブル情報の取得
-                    string type = (query.GetValue(2).ToString()) ?? string.Empty;
                     // The declared type is kept as written, including any size suffix, and the
                     // switch below matches it exactly and case-sensitively, so a column declared
                     // INTEGER or int falls to the default arm.
-                    string typeAffinity = type;
+                    string typeAffinity = (query.GetValue(2).ToString()) ?? string.Empty;
                     object? defaultValue = null;
                     if (query.IsDBNull(4) == true)
                     {
@@ -635,11 +634,11 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
         /// リソース項目更新
         /// </summary>
         /// <param name="title"></param>
-        /// <param name="DropResouceLists"></param>
+        /// <param name="DropResourceLists"></param>
         /// <param name="AddResourceListsPrimary"></param>
         /// <param name="AddResourceListData"></param>
         /// <returns></returns>
-        public async Task<bool> UpdateResource(string title, ResourceList DropResouceLists, ResourceList AddResourceListsPrimary, ResourceList AddResourceListData)
+        public async Task<bool> UpdateResource(string title, ResourceList DropResourceLists, ResourceList AddResourceListsPrimary, ResourceList AddResourceListData)
         {
             SqliteConnectionStringBuilder connectionStringBuilder = new()
             {
@@ -650,14 +649,14 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
 
             // The current layout is read before anything changes; this list is both the validity
             // check and, once dropped columns are removed, the template for the rebuilt table.
-            var temporaryCoulmns = GetColumnsInfo(title).Result;
+            var temporaryColumns = GetColumnsInfo(title).Result;
 
             // Refuses the change if any column to add already exists, or if drops were requested
             // and none of their names exists; because the check is any-match, a drop list mixing
             // existing and unknown names passes and the unknown ones are ignored.
-            if (IsContainedColumn(temporaryCoulmns, AddResourceListsPrimary) ||
-                IsContainedColumn(temporaryCoulmns, AddResourceListData) ||
-                (IsContainedColumn(temporaryCoulmns, DropResouceLists) == false && DropResouceLists.Data.Count > 0))
+            if (IsContainedColumn(temporaryColumns, AddResourceListsPrimary) ||
+                IsContainedColumn(temporaryColumns, AddResourceListData) ||
+                (IsContainedColumn(temporaryColumns, DropResourceLists) == false && DropResourceLists.Data.Count > 0))
             {
                 return false;
             }
@@ -673,34 +672,34 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                 // removal so the element that slid into slot i is examined next. Example: columns
                 // A, B, C dropping B removes index 1, i goes back to 0, and the next pass reads C
                 // at index 1.
-                for (int i = 0; i < temporaryCoulmns.Data.Count; i++)
+                for (int i = 0; i < temporaryColumns.Data.Count; i++)
                 {
-                    for (int j = 0; j < DropResouceLists.Data.Count; j++)
+                    for (int j = 0; j < DropResourceLists.Data.Count; j++)
                     {
-                        if (temporaryCoulmns.Data[i].title == DropResouceLists.Data[j].Title)
+                        if (temporaryColumns.Data[i].title == DropResourceLists.Data[j].Title)
                         {
-                            temporaryCoulmns.Data.Remove(temporaryCoulmns.Data[i]);
+                            temporaryColumns.Data.Remove(temporaryColumns.Data[i]);
                             i--;
                             break;
                         }
                     }
                 }
 
-                StringBuilder TemporaryCOumnName = new();
-                for (int i = 0; i < temporaryCoulmns.Data.Count; i++)
+                StringBuilder TemporaryColumnNames = new();
+                for (int i = 0; i < temporaryColumns.Data.Count; i++)
                 {
                     // Comma-joined names of the kept columns; both copy steps use this list, so
                     // only these columns carry data across and added columns receive their
                     // defaults or NULL.
-                    _ = TemporaryCOumnName.Append(i != 0 ? "," + QuoteIdentifier(temporaryCoulmns.Data[i].title) : QuoteIdentifier(temporaryCoulmns.Data[i].title));
+                    _ = TemporaryColumnNames.Append(i != 0 ? "," + QuoteIdentifier(temporaryColumns.Data[i].title) : QuoteIdentifier(temporaryColumns.Data[i].title));
                 }
 
                 StringBuilder CreateColumns = new();
                 StringBuilder primaryColumns = new();
 
-                for (int i = 0; i < temporaryCoulmns.Data.Count; i++)
+                for (int i = 0; i < temporaryColumns.Data.Count; i++)
                 {
-                    Column column = temporaryCoulmns.Data[i];
+                    Column column = temporaryColumns.Data[i];
                     _ = CreateColumns.Append(i == 0 ? QuoteIdentifier(column.title) + " " + column.dataType : "," + QuoteIdentifier(column.title) + " " + column.dataType);
 
                     if (column.notnull == 1)
@@ -757,12 +756,11 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                     }
                 }
 
-                // HasPrimaryKey is the same builder object as CreateColumns; PrimaryKeys receives
-                // a copy of the kept column definitions here, before the key clause is appended to
-                // CreateColumns, so the final table does not get that clause twice.
-                StringBuilder HasPrimaryKey = CreateColumns;
-                StringBuilder PrimaryKeys = new();
-                PrimaryKeys.Append(HasPrimaryKey);
+                // RebuiltColumns receives a copy of the kept column definitions here, before the
+                // key clause is appended to CreateColumns, so the final table does not get that
+                // clause twice.
+                StringBuilder RebuiltColumns = new();
+                RebuiltColumns.Append(CreateColumns);
 
                 if (primaryColumns.Length != 0)
                 {
@@ -776,24 +774,24 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                     ResourceList.Resource resource = AddResourceListData.Data[i];
                     // Added data columns go only into the final definition, after the kept
                     // columns, with defaults formatted as in Initialize.
-                    _ = PrimaryKeys.Append($",{QuoteIdentifier(resource.Title)}  {resource.DataType}");
+                    _ = RebuiltColumns.Append($",{QuoteIdentifier(resource.Title)}  {resource.DataType}");
 
                     if (resource.Data is not null)
                     {
-                        _ = PrimaryKeys.Append(" DEFAULT ");
-                        _ = PrimaryKeys.Append(resource.Data.GetType() == typeof(string) ? QuoteText((string)resource.Data) : $"{resource.Data}");
+                        _ = RebuiltColumns.Append(" DEFAULT ");
+                        _ = RebuiltColumns.Append(resource.Data.GetType() == typeof(string) ? QuoteText((string)resource.Data) : $"{resource.Data}");
                     }
                 }
 
                 for (int i = 0; i < AddResourceListsPrimary.Data.Count; i++)
                 {
                     ResourceList.Resource resource = AddResourceListsPrimary.Data[i];
-                    _ = PrimaryKeys.Append($",{QuoteIdentifier(resource.Title)} {resource.DataType}");
+                    _ = RebuiltColumns.Append($",{QuoteIdentifier(resource.Title)} {resource.DataType}");
 
                     if (resource.Data is not null)
                     {
-                        _ = PrimaryKeys.Append(" DEFAULT ");
-                        _ = PrimaryKeys.Append(resource.Data.GetType() == typeof(string) ? QuoteText((string)resource.Data) : $"{resource.Data}");
+                        _ = RebuiltColumns.Append(" DEFAULT ");
+                        _ = RebuiltColumns.Append(resource.Data.GetType() == typeof(string) ? QuoteText((string)resource.Data) : $"{resource.Data}");
                     }
                     // New key columns extend primaryColumns after the existing key columns, so
                     // existing key Id plus added key Slot gives PRIMARY KEY("Id","Slot").
@@ -802,7 +800,7 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
 
                 if (primaryColumns.Length != 0)
                 {
-                    _ = PrimaryKeys.Append($", PRIMARY KEY({primaryColumns})");
+                    _ = RebuiltColumns.Append($", PRIMARY KEY({primaryColumns})");
                 }
 
                 // The rebuild runs as one multi-statement command: copy the kept columns into
@@ -811,10 +809,10 @@ namespace BrivaVo.ConnectHub.Core.LocalResource.SQLiteAccessor
                 // or NULL in added columns. It runs in one transaction, so a failing step leaves
                 // the original table as it was.
                 command.CommandText = $"CREATE TABLE temp_table({CreateColumns}); " +
-                                      $"INSERT INTO temp_table({TemporaryCOumnName}) SELECT {TemporaryCOumnName} FROM {QuoteIdentifier(title)}; " +
+                                      $"INSERT INTO temp_table({TemporaryColumnNames}) SELECT {TemporaryColumnNames} FROM {QuoteIdentifier(title)}; " +
                                       $"DROP TABLE {QuoteIdentifier(title)}; " +
-                                      $"CREATE TABLE {QuoteIdentifier(title)}({PrimaryKeys}); " +
-                                      $"INSERT INTO {QuoteIdentifier(title)}({TemporaryCOumnName}) SELECT {TemporaryCOumnName} FROM temp_table; " +
+                                      $"CREATE TABLE {QuoteIdentifier(title)}({RebuiltColumns}); " +
+                                      $"INSERT INTO {QuoteIdentifier(title)}({TemporaryColumnNames}) SELECT {TemporaryColumnNames} FROM temp_table; " +
                                       $"DROP TABLE temp_table; "
                                         ;
 
