@@ -160,9 +160,9 @@ public class EventScheduler : NotificationObject
         ResourceList UpdateData = new();
         ResourceList InsertData = new();
 
-        ((List<ResourceList.Resource>)ConstraintList.Data).Add(new ResourceList.Resource { Title = COLUMN_TYPE, DataType = "TEXT", Data = string.Empty });
-        ((List<ResourceList.Resource>)UpdateData.Data).Add(new ResourceList.Resource { Title = COLUMN_VALUE, DataType = "TEXT", Data = string.Empty });
-        ((List<ResourceList.Resource>)UpdateData.Data).Add(new ResourceList.Resource { Title = COLUMN_CHANGE_DATETIME, DataType = "TEXT", Data = BrivaVo.Common.Utility.DateTime.DatetimeStrFormat(DateTimeOffset.Now) });
+        ConstraintList.Data.Add(new ResourceList.Resource { Title = COLUMN_TYPE, DataType = "TEXT", Data = string.Empty });
+        UpdateData.Data.Add(new ResourceList.Resource { Title = COLUMN_VALUE, DataType = "TEXT", Data = string.Empty });
+        UpdateData.Data.Add(new ResourceList.Resource { Title = COLUMN_CHANGE_DATETIME, DataType = "TEXT", Data = BrivaVo.Common.Utility.DateTime.DatetimeStrFormat(DateTimeOffset.Now) });
         // Passes Type as the constraint column and Value and ChangeDateTime as the other columns;
         // the returned value is discarded.
         _ = await _accessor.Initialize(TABLE_HUB_SETTING, ConstraintList, UpdateData);
@@ -205,9 +205,9 @@ public class EventScheduler : NotificationObject
         ResourceList ConstraintList = new();
         ResourceList UpdateData = new();
 
-        ((List<ResourceList.Resource>)ConstraintList.Data).Add(new ResourceList.Resource { Title = COLUMN_TYPE, DataType = "TEXT", Data = type });
-        ((List<ResourceList.Resource>)UpdateData.Data).Add(new ResourceList.Resource { Title = COLUMN_VALUE, DataType = "TEXT", Data = value });
-        ((List<ResourceList.Resource>)UpdateData.Data).Add(new ResourceList.Resource { Title = COLUMN_CHANGE_DATETIME, DataType = "TEXT", Data = BrivaVo.Common.Utility.DateTime.DatetimeStrFormat(DateTimeOffset.Now) });
+        ConstraintList.Data.Add(new ResourceList.Resource { Title = COLUMN_TYPE, DataType = "TEXT", Data = type });
+        UpdateData.Data.Add(new ResourceList.Resource { Title = COLUMN_VALUE, DataType = "TEXT", Data = value });
+        UpdateData.Data.Add(new ResourceList.Resource { Title = COLUMN_CHANGE_DATETIME, DataType = "TEXT", Data = BrivaVo.Common.Utility.DateTime.DatetimeStrFormat(DateTimeOffset.Now) });
         await _accessor.UpdateData(TABLE_HUB_SETTING, ConstraintList, UpdateData);
     }
 
@@ -218,9 +218,9 @@ public class EventScheduler : NotificationObject
     {
         ResourceList CreateData = new();
 
-        ((List<ResourceList.Resource>)CreateData.Data).Add(new ResourceList.Resource { Title = COLUMN_TYPE, DataType = "TEXT", Data = type });
-        ((List<ResourceList.Resource>)CreateData.Data).Add(new ResourceList.Resource { Title = COLUMN_VALUE, DataType = "TEXT", Data = value });
-        ((List<ResourceList.Resource>)CreateData.Data).Add(new ResourceList.Resource { Title = COLUMN_CHANGE_DATETIME, DataType = "TEXT", Data = BrivaVo.Common.Utility.DateTime.DatetimeStrFormat(DateTimeOffset.Now) });
+        CreateData.Data.Add(new ResourceList.Resource { Title = COLUMN_TYPE, DataType = "TEXT", Data = type });
+        CreateData.Data.Add(new ResourceList.Resource { Title = COLUMN_VALUE, DataType = "TEXT", Data = value });
+        CreateData.Data.Add(new ResourceList.Resource { Title = COLUMN_CHANGE_DATETIME, DataType = "TEXT", Data = BrivaVo.Common.Utility.DateTime.DatetimeStrFormat(DateTimeOffset.Now) });
         await _accessor.CreateData(TABLE_HUB_SETTING, CreateData);
     }
     #endregion
@@ -241,7 +241,7 @@ public class EventScheduler : NotificationObject
     /// <summary>
     /// ConnectHubの最新バージョンを取得する情報
     /// </summary>
-    private async Task CheckHubLeatest()
+    private async Task CheckHubLatest()
     {
         // Offline, the update flag keeps its previous value.
         if (OnlineMode)
@@ -258,7 +258,7 @@ public class EventScheduler : NotificationObject
     private bool CheckCertificate()
     {
         // Only a certificate with this exact thumbprint counts.
-        string protocolDisabled = "df3c24f9bfd666761b268073fe06d1cc8d4f82a4";
+        string thumbprint = "df3c24f9bfd666761b268073fe06d1cc8d4f82a4";
 
         // Searches the local machine root store. Both Find calls pass validOnly true, so only
         // certificates that are also currently valid and that validate are kept.
@@ -267,7 +267,7 @@ public class EventScheduler : NotificationObject
         store.Open(OpenFlags.OpenExistingOnly);
         X509Certificate2Collection certificateCollection = store.Certificates
             .Find(X509FindType.FindByTimeValid, System.DateTime.Now, true)
-            .Find(X509FindType.FindByThumbprint, protocolDisabled, true);
+            .Find(X509FindType.FindByThumbprint, thumbprint, true);
         if (certificateCollection.Count == 0)
         {
             // 証明書無し
@@ -348,7 +348,7 @@ public class EventScheduler : NotificationObject
     /// <summary>
     /// デフォルトのDLLが最新バージョンか確認する
     /// </summary>
-    private async Task<bool> CheckDllLeatest()
+    private async Task<bool> CheckDllLatest()
     {
         if (OnlineMode)
         {
@@ -543,7 +543,7 @@ public class EventScheduler : NotificationObject
     /// </summary>
     private bool _isExistsLatestCunnectHubVersion;
     /// <summary>
-    /// Set from the version checker's result by CheckHubLeatest. It notifies only on a real change.
+    /// Set from the version checker's result by CheckHubLatest. It notifies only on a real change.
     /// </summary>
     public bool IsExistsLatestCunnectHubVersion
     {
@@ -563,7 +563,7 @@ public class EventScheduler : NotificationObject
     /// </summary>
     private bool _isExistsLatestDllVersion;
     /// <summary>
-    /// Holds the negation of CheckDllLeatest, so true means a DLL update is available.
+    /// Holds the negation of CheckDllLatest, so true means a DLL update is available.
     /// </summary>
     public bool IsExistsLatestDllVersion
     {
@@ -733,7 +733,7 @@ public class EventScheduler : NotificationObject
                 if (object.Equals(printer.Value.GetPort(), address)
                     && !printer.Key.Equals(machineid))
                 {
-                    printer.Value.SetPort(new IPAddress(new byte[4]));
+                    printer.Value.SetPort(IPAddress.Any);
                     if (printer.Value.ConnectionStatus != PrinterConnectStatusEnum.Connecting)
                     {
                         // 自動接続が有効時以外はすべて手動接続扱いなので、切断状態に変更する
@@ -979,7 +979,7 @@ public class EventScheduler : NotificationObject
         // passed since the last check, which in practice means every 24 hours.
         DateTimeOffset dateTime = DateTimeOffset.Now;
 
-        await CheckHubLeatest();
+        await CheckHubLatest();
 
         while (true)
         {
@@ -988,7 +988,7 @@ public class EventScheduler : NotificationObject
             TimeSpan ts = DateTimeOffset.Now.Subtract(dateTime);
             if (ts.TotalHours > 23)
             {
-                await CheckHubLeatest();
+                await CheckHubLatest();
 
                 dateTime = DateTimeOffset.Now;
             }
@@ -1011,8 +1011,8 @@ public class EventScheduler : NotificationObject
             var ts = DateTimeOffset.Now.Subtract(dateTime);
             if (ts.TotalHours > 23)
             {
-                var leatest = await CheckDllLeatest();
-                IsExistsLatestDllVersion = !leatest;
+                var latest = await CheckDllLatest();
+                IsExistsLatestDllVersion = !latest;
 
                 dateTime = DateTimeOffset.Now;
             }
@@ -1099,31 +1099,31 @@ public class EventScheduler : NotificationObject
             return;
         }
 
-        bool isUDPSucceeded = false;
-        bool isUDPTried = false;
+        bool tcpConnection = false;
+        bool udpConnection = false;
 
-        // isUDPSucceeded becomes true if any printer is not in Error, and isUDPTried becomes true
+        // tcpConnection becomes true if any printer is not in Error, and udpConnection becomes true
         // if any printer's sync is no longer tracked. IsFailedUDPConnection is set true when a
         // printer that is not in Error still has a tracked sync.
         foreach (var item in printerCommander.PrinterList)
         {
-            bool isUDPFailed = item.Value.ConnectionStatus != PrinterConnectStatusEnum.Error;
-            bool isUDPTryed = !synchronizingPrinters.ContainsKey(item.Key);
+            bool isTCPSucceeded = item.Value.ConnectionStatus != PrinterConnectStatusEnum.Error;
+            bool isUDPSucceeded = !synchronizingPrinters.ContainsKey(item.Key);
 
-            if (isUDPFailed && !isUDPTryed && !IsFailedUDPConnection)
+            if (isTCPSucceeded && !isUDPSucceeded && !IsFailedUDPConnection)
             {
                 IsFailedUDPConnection = true;
             }
 
-            isUDPSucceeded |= isUDPFailed;
-            isUDPTried |= isUDPTryed;
+            tcpConnection |= isTCPSucceeded;
+            udpConnection |= isUDPSucceeded;
         }
 
-        if (!isUDPSucceeded) Log.logger.Info("TCP connection is not working.");
-        if (!isUDPTried) Log.logger.Info("UDP connection is not working.");
+        if (!tcpConnection) Log.logger.Info("TCP connection is not working.");
+        if (!udpConnection) Log.logger.Info("UDP connection is not working.");
 
         // D2C API: Sample（コネクトハブの接続設定情報をクラウド上に送信する
-        await ConnectHubInfo.UploadRegisterInfo(isUDPSucceeded, isUDPTried, _d2CInvoke);
+        await ConnectHubInfo.UploadRegisterInfo(tcpConnection, udpConnection, _d2CInvoke);
     }
 
     /// <summary>
