@@ -79,7 +79,7 @@ namespace BrivaVo.Common
         /// </summary>
         public object GetPort()
         {
-            return _port ?? new IPAddress(new byte[4]);
+            return _port ?? IPAddress.Any;
         }
 
         private PrinterConnectSettingsEnum _connectionSettings = PrinterConnectSettingsEnum.RiceiveOnly;

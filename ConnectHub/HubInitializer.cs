@@ -163,7 +163,7 @@ namespace BrivaVo.ConnectHub
         /// </summary>
         public IPAddress? TranslateMachineidToIPAddress(string machineid)
         {
-            return GetPrinterModel(machineid)?.GetPort() as IPAddress ?? new IPAddress(new byte[4]);
+            return GetPrinterModel(machineid)?.GetPort() as IPAddress ?? IPAddress.Any;
         }
 
         public string? TranslateMachineidToSymbol(string machineid)

@@ -92,7 +92,7 @@ namespace BrivaVo.ConnectHub.Core.Communications
       soc.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, recvtimeout);// ms
       IPEndPoint endpoint = new IPEndPoint(ipAddress, SNMP_PORT);
       // SnmpResponse
-      System.Net.EndPoint wEndpoint = endpoint;
+      System.Net.EndPoint remoteEndpoint = endpoint;
       try
       {
         // 送信失敗ではここでエラー
@@ -108,9 +108,9 @@ namespace BrivaVo.ConnectHub.Core.Communications
       int recvbyte = 0;
       try
       {
-        // ReceiveFrom fills response from index 0 and returns the datagram size. wEndpoint is
+        // ReceiveFrom fills response from index 0 and returns the datagram size. remoteEndpoint is
         // overwritten with the sender's address but is not compared with the target.
-        recvbyte = soc.ReceiveFrom(response, ref wEndpoint);
+        recvbyte = soc.ReceiveFrom(response, ref remoteEndpoint);
       }
       catch (SocketException)
       {

@@ -414,8 +414,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.AzureFunctions
             s = s.Replace('-', '+').Replace('_', '/');
             s = s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=');
             var byteArray = Convert.FromBase64String(s);
-            var decoded = Encoding.UTF8.GetString(byteArray, 0, byteArray.Count());
-            return decoded;
+            return Encoding.UTF8.GetString(byteArray, 0, byteArray.Length);
         }
 
         private static CompanyContext UpdateUserInfo(AuthenticationResult ar)

@@ -952,8 +952,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                                 {
                                     if (details.ContainsKey("reason"))
                                     {
-                                        var errorValue = JsonParser.ToObject<int>(details["reason"]!);
-                                        result = errorValue;
+                                        result = JsonParser.ToObject<int>(details["reason"]!);
                                     }
                                     else
                                     {
@@ -1244,8 +1243,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                 bool success;
                 int result = (int)PATCH_SETTINGS_ERROR_RESULT.NO_PRINTER;
                 Dictionary<string, object?>? settingObject = null;
-                string jsonArgument = methodRequest.DataAsJson;
-                JObject? body = JsonConvert.DeserializeObject<JObject>(jsonArgument);
+                JObject? body = JsonConvert.DeserializeObject<JObject>(methodRequest.DataAsJson);
                 if (body != null)
                 {
                     string? machineid = body["machineid"]?.ToString();
@@ -1298,8 +1296,7 @@ namespace BrivaVo.ConnectHub.Core.Cloud.IoTHub
                                     {
                                         if (details.ContainsKey("reason"))
                                         {
-                                            var errorValue = JsonParser.ToObject<int>(details["reason"]!);
-                                            result = errorValue;
+                                            result = JsonParser.ToObject<int>(details["reason"]!);
                                         }
                                         else
                                         {
